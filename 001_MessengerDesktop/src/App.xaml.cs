@@ -1,0 +1,5 @@
+namespace Messenger.Desktop;
+
+public partial class App : System.Windows.Application
+{
+}

@@ -1,0 +1,27 @@
+namespace Messenger.Desktop.Contracts;
+
+/// <summary>
+/// Members rely on default numbering from zero, so reordering changes stored or transmitted values.
+/// </summary>
+public enum MessageStatus
+{
+    Sent,
+    Delivered,
+    Read
+}
+
+public enum ConnectionState
+{
+    Disconnected,
+    Connecting,
+    Connected,
+    Reconnecting,
+    Unavailable
+}
+
+public enum UserRole
+{
+    User,
+    Administrator,
+    Auditor
+}
