@@ -16,7 +16,8 @@ public enum ConnectionState
     Connecting,
     Connected,
     Reconnecting,
-    Unavailable
+    ServerUnavailable,
+    ConnectionLost
 }
 
 public enum UserRole

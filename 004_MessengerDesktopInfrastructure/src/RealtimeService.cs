@@ -55,7 +55,7 @@ public sealed class RealtimeService(IAuthService auth, IServerSettings settings)
                     // A Closed event caused by StopAsync must not start a reconnect loop.
                     if (!_stopping)
                     {
-                        Set(ConnectionState.Failed);
+                        Set(ConnectionState.ConnectionLost);
                         BeginBackgroundReconnect();
                     }
                     return Task.CompletedTask;
@@ -72,7 +72,7 @@ public sealed class RealtimeService(IAuthService auth, IServerSettings settings)
             }
             catch
             {
-                Set(ConnectionState.Failed);
+                Set(ConnectionState.ServerUnavailable);
                 // The failure is rethrown so that the background loop counts it and waits longer
                 // before its next attempt.
                 throw;
@@ -115,7 +115,7 @@ public sealed class RealtimeService(IAuthService auth, IServerSettings settings)
             }
             catch
             {
-                Set(ConnectionState.Failed);
+                Set(ConnectionState.ServerUnavailable);
             }
             attempt++;
         }
