@@ -4,7 +4,6 @@ using System.Linq;
 using System.Windows;
 using CommunityToolkit.Mvvm.ComponentModel;
 using Messenger.Desktop.Contracts;
-using Talvelio.Services;
 
 namespace Messenger.Desktop.ViewModels;
 
@@ -50,13 +49,13 @@ public partial class MainViewModel : ObservableObject
 
         // Deleting the signed-in account ends the session; all list updates above still run first
         // so the screen is consistent until logout.
-        if (deleted.UserId == _api.CurrentUser?.Id)
+        if (deleted.UserId == _auth.CurrentUser?.Id)
             _ = EndSessionAsync("Ваша учётная запись была удалена администратором.");
     }
 
     private void ApplyTyping(UserTypingChangedEvent typing)
     {
-        if (typing.UserId == _api.CurrentUser?.Id)
+        if (typing.UserId == _auth.CurrentUser?.Id)
             return;
 
         var chat = Chats.Concat(ChatSearchResults).FirstOrDefault(x => x.Id == typing.ChatId);
@@ -142,8 +141,8 @@ public partial class MainViewModel : ObservableObject
         // leaves the screen either way.
         try
         {
-            await _events.StopAsync();
-            await _api.LogoutAsync();
+            await _realtime.StopAsync();
+            await _auth.LogoutAsync();
         }
         catch
         {
@@ -184,7 +183,7 @@ public partial class MainViewModel : ObservableObject
         {
             // The peer is the participant who is not the current user; a chat with no such
             // participant is skipped.
-            var peer = privateChat.Chat.Participants.FirstOrDefault(x => x.Id != _api.CurrentUser?.Id);
+            var peer = privateChat.Chat.Participants.FirstOrDefault(x => x.Id != _auth.CurrentUser?.Id);
             if (peer is null)
                 continue;
 
@@ -254,24 +253,4 @@ public partial class MainViewModel : ObservableObject
     private void RecalculateUnreadCount() =>
         TotalUnreadCount = Chats.Sum(x => x.UnreadCount);
 
-    [ObservableProperty] private ChatListItem? selectedChat;
-    [ObservableProperty] private ChatListItem? selectedSearchChat;
-    [ObservableProperty] private UserListItem? selectedSearchUser;
-    [ObservableProperty] private string messageText = "";
-    [ObservableProperty] private string searchText = "";
-    [ObservableProperty] private string status = "Загрузка";
-    [ObservableProperty] private bool isBusy;
-    [ObservableProperty] private UserDto? selectedAdminUser;
-    [ObservableProperty] private string adminLogin = "";
-    [ObservableProperty] private string adminDisplayName = "";
-    [ObservableProperty] private string adminLastName = "";
-    [ObservableProperty] private string adminFirstName = "";
-    [ObservableProperty] private string adminMiddleName = "";
-    [ObservableProperty] private string adminDepartment = "";
-    [ObservableProperty] private string adminPosition = "";
-    [ObservableProperty] private string adminRole = "User";
-    [ObservableProperty] private string adminAccountType = AccountTypeDefinitions.Employee;
-    [ObservableProperty] private string adminServiceName = "";
-    [ObservableProperty] private string adminTemporaryPassword = "";
-    [ObservableProperty] private string adminConfirmPassword = "";
 }

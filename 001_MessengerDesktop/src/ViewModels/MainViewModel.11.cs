@@ -5,12 +5,6 @@ using Microsoft.Web.WebView2.Core;
 using Microsoft.Win32;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using Messenger.Desktop.Application.Authentication;
-using Messenger.Desktop.Application.Chats;
-using Messenger.Desktop.Application.Files;
-using Messenger.Desktop.Application.Messages;
-using Messenger.Desktop.Application.Realtime;
-using Messenger.Desktop.ViewModels.Modals;
 
 namespace Messenger.Desktop.ViewModels;
 

@@ -2,6 +2,7 @@ using System.Net.Http;
 using System.Text.Json;
 using System.Windows;
 using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
 using Microsoft.Web.WebView2.Core;
 using Messenger.Desktop.Contracts;
 using Messenger.Desktop.Application;
@@ -14,7 +15,8 @@ namespace Messenger.Desktop.ViewModels;
 
 public partial class MainViewModel : ObservableObject
 {
-    public async Task SearchGroupCandidatesAsync(CancellationToken ct)
+    [RelayCommand]
+    public async Task LoadMoreGroupCandidatesAsync(CancellationToken ct)
     {
         // Runs only while the group creator is open or members are being added to a selected
         // group. It also refuses to overlap a running load or to page past the end.
@@ -37,7 +39,7 @@ public partial class MainViewModel : ObservableObject
             // Skips the current user and ids already listed, so overlapping pages never add
             // duplicate candidates.
             foreach (var user in result.Items.Where(x =>
-                         x.Id != _session.CurrentUser?.Id &&
+                         x.Id != _auth.CurrentUser?.Id &&
                          GroupCandidates.All(y => y.Id != x.Id)))
                 GroupCandidates.Add(CreateGroupCandidate(user));
             _groupCandidatePage = page;
@@ -53,7 +55,8 @@ public partial class MainViewModel : ObservableObject
         finally { IsLoadingGroupCandidates = false; }
     }
 
-    public async Task LoadOlderMessagesAsync()
+    [RelayCommand]
+    public async Task LoadOlderAsync()
     {
         if (SelectedChat is null || Messages.Count == 0 || IsOpeningChat ||
             IsLoadingMessages || !_hasMoreMessages)
@@ -176,7 +179,8 @@ public partial class MainViewModel : ObservableObject
         }
     }
 
-    public async Task SendCurrentAsync()
+    [RelayCommand]
+    public async Task SendAsync()
     {
         if (SelectedChat is null || !SelectedChat.IsCurrentUserMember ||
             (string.IsNullOrWhiteSpace(MessageText) && PendingFiles.Count == 0) || IsUploading)

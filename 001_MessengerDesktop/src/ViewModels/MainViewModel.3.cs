@@ -16,15 +16,15 @@ public partial class MainViewModel : ObservableObject
     {
         get
         {
-            var position = _user.CurrentUser?.Position?.Trim();
-            var department = _user.CurrentUser?.Department?.Trim();
+            var position = _auth.CurrentUser?.Position?.Trim();
+            var department = _auth.CurrentUser?.Department?.Trim();
             if (string.IsNullOrWhiteSpace(position) && string.IsNullOrWhiteSpace(department))
                 return "Служебные данные не заполнены";
             return string.Join("  ·  ", new[] { position, department }.Where(x => !string.IsNullOrWhiteSpace(x)));
         }
     }
 
-    public bool HasProfileServiceData => !string.IsNullOrWhiteSpace(_user.CurrentUser?.Department) || !string.IsNullOrWhiteSpace(_user.CurrentUser?.Position);
+    public bool HasProfileServiceData => !string.IsNullOrWhiteSpace(_auth.CurrentUser?.Department) || !string.IsNullOrWhiteSpace(_auth.CurrentUser?.Position);
     public string AccountSettingsChevron => IsAccountSettingsOpen ? "⌄" : "›";
 
     /// <summary>
@@ -86,15 +86,15 @@ public partial class MainViewModel : ObservableObject
         }
     }
 
-    public bool IsAdministrator => InputValidation.CanAdmin(_user.CurrentUser);
+    public bool IsAdministrator => InputValidation.CanAdmin(_auth.CurrentUser);
 
-    public string Connection => _rt.State.ToString();
+    public string Connection => _realtime.State.ToString();
 
-    public bool IsConnectionAvailable => _rt.State == ConnectionState.Connected;
+    public bool IsConnectionAvailable => _realtime.State == ConnectionState.Connected;
 
     public bool IsConnectionIssueVisible => !IsConnectionAvailable;
 
-    public string ConnectionStatusTitle => _rt.State switch
+    public string ConnectionStatusTitle => _realtime.State switch
     {
         ConnectionState.Reconnecting => "Подключение к серверу",
         ConnectionState.ConnectionLost => "Нет подключения",
@@ -103,7 +103,7 @@ public partial class MainViewModel : ObservableObject
         _ => ""
     };
 
-    public string ConnectionStatusText => _rt.State switch
+    public string ConnectionStatusText => _realtime.State switch
     {
         ConnectionState.Reconnecting => "Подключение к серверу…",
         ConnectionState.ConnectionLost => "Соединение потеряно. Восстанавливаем подключение…",
@@ -191,7 +191,7 @@ public partial class MainViewModel : ObservableObject
     /// permissions, or is an application administrator.
     /// </summary>
     public bool CanManageSelectedGroup => SelectedChat?.IsGroup == true
-        && (SelectedChat.Chat.MemberPermissions?.Any(x => x.UserId == _user.CurrentUser?.Id && x.IsAdmin) == true
+        && (SelectedChat.Chat.MemberPermissions?.Any(x => x.UserId == _auth.CurrentUser?.Id && x.IsAdmin) == true
         || IsAdministrator);
 
     /// <summary>
@@ -216,7 +216,7 @@ public partial class MainViewModel : ObservableObject
     /// </summary>
     public UserDto? SelectedPeer =>
     SelectedChat?.IsPrivate == true
-        ? SelectedChat.Chat.Participants.FirstOrDefault(x => x.Id != _user.CurrentUser?.Id)
+        ? SelectedChat.Chat.Participants.FirstOrDefault(x => x.Id != _auth.CurrentUser?.Id)
         : null;
 
     public string SelectedPeerPhone => FormatPhone(SelectedPeer?.Phone);
@@ -247,20 +247,20 @@ public partial class MainViewModel : ObservableObject
     {
         LoadOwnProfileFields();
         await LoadStatusCacheAsync();
-        _rt.EventReceived += OnRealtime;
-        _rt.StateChanged += OnRealtimeStateChanged;
+        _realtime.EventReceived += OnRealtime;
+        _realtime.StateChanged += OnRealtimeStateChanged;
         await LoadOwnAvatarAsync();
         await LoadChatsAsync();
         await LoadCallsAsync();
-        await _rt.RequestPresenceSnapshotAsync();
-        await _rt.RequestActiveConferencesAsync();
+        await _realtime.RequestPresenceSnapshotAsync();
+        await _realtime.RequestActiveConferencesAsync();
         // The unread summary counts messages across all chats; the chat count is added to the text
         // only when more than one chat has unread messages.
         var unread = Chats.Sum(x => x.UnreadCount);
         if (unread > 0)
         {
             var chats = Chats.Count(x => x.UnreadCount > 0);
-            _notify.ShowMessage("Qorgan", chats == 1
+            _notifications.ShowMessage("Qorgan", chats == 1
                 ? $"У вас {unread} непрочитанных сообщений"
                 : $"У вас {unread} непрочитанных сообщений в {chats} чатах");
         }
@@ -316,10 +316,10 @@ public partial class MainViewModel : ObservableObject
                 {
                     // The chat is rejoined before its history is synchronized, so the sync runs
                     // after the realtime join for that chat.
-                    await _rt.JoinChatAsync(selected.Id);
+                    await _realtime.JoinChatAsync(selected.Id);
                     await SynchronizeHistoryAsync(selected.Id);
                 }
-                await _rt.RequestPresenceSnapshotAsync();
+                await _realtime.RequestPresenceSnapshotAsync();
                 WarmHistoriesAsync();
                 Status = "Соединение восстановлено";
             }
@@ -343,7 +343,7 @@ public partial class MainViewModel : ObservableObject
         try
         {
             var profile = await _api.GetOwnProfileAsync();
-            await _user.UpdateCurrentUserAsync(profile);
+            await _auth.UpdateCurrentUserAsync(profile);
             NotifyCurrentProfileChanged();
         }
         catch (Exception ex)
@@ -429,7 +429,7 @@ public partial class MainViewModel : ObservableObject
                 EmptyToNull(ProfileMiddleName),
                 EmptyToNull(digits),
                 EmptyToNull(ProfileAbout)));
-            await _user.UpdateCurrentUserAsync(updated);
+            await _auth.UpdateCurrentUserAsync(updated);
             LoadOwnProfileFields();
             OnPropertyChanged(nameof(CurrentUser));
             OnPropertyChanged(nameof(ProfilePhoneDisplay));
@@ -441,7 +441,7 @@ public partial class MainViewModel : ObservableObject
             ProfileValidationAttempted = false;
             IsEditingOwnProfile = false;
             SettingsStatus = "Профиль сохранён";
-            _notify.ShowMessage("Qorgan", "Изменения профиля сохранены");
+            _notifications.ShowMessage("Qorgan", "Изменения профиля сохранены");
         }
         catch (Exception ex)
         {
@@ -451,7 +451,7 @@ public partial class MainViewModel : ObservableObject
 
     private void LoadOwnProfileFields()
     {
-        var user = _user.CurrentUser;
+        var user = _auth.CurrentUser;
         if (user is null) return;
         // Duty-service accounts have no personal name fields, so they are blanked and the name
         // checks in SaveOwnProfileAsync are skipped for them.
@@ -522,7 +522,7 @@ public partial class MainViewModel : ObservableObject
         }
         try
         {
-            await _user.ChangePasswordAsync(SettingsCurrentPassword, SettingsNewPassword);
+            await _auth.ChangePasswordAsync(SettingsCurrentPassword, SettingsNewPassword);
             SettingsCurrentPassword = SettingsNewPassword = SettingsConfirmPassword = "";
             // After a successful change the fields are cleared and the session ends, so the user
             // must sign in with the new password.
@@ -543,7 +543,7 @@ public partial class MainViewModel : ObservableObject
             return;
         }
 
-        var path = _images.PickAvatar();
+        var path = _avatarFilePicker.PickAvatar();
         if (path is null)
         {
             return;
@@ -602,14 +602,14 @@ public partial class MainViewModel : ObservableObject
 
     private async Task LoadOwnAvatarAsync()
     {
-        if (_user.CurrentUser is null)
+        if (_auth.CurrentUser is null)
         {
             return;
         }
 
         try
         {
-            var bytes = await _avatars.GetAsync(_user.CurrentUser.Id);
+            var bytes = await _avatars.GetAsync(_auth.CurrentUser.Id);
             // A missing avatar and a failed load both leave OwnAvatar null, so HasOwnAvatar
             // reports false in either case.
             OwnAvatar = bytes is null ? null : ToBitmap(bytes, 256);

@@ -485,7 +485,7 @@ public partial class MainViewModel : ObservableObject
         // Checked again inside the command, because a parameter can arrive without CanExecute
         // having been evaluated for it.
         if (SelectedChat?.IsGroup != true || member is null || member.IsCurrentUser ||
-            !await _dialog.ConfirmRemoveGroupMemberAsync(member.DisplayName))
+            !await _confirmation.ConfirmRemoveGroupMemberAsync(member.DisplayName))
         {
             return;
         }
@@ -503,7 +503,7 @@ public partial class MainViewModel : ObservableObject
     private async Task TransferGroupOwnershipAsync(GroupMemberItem? member)
     {
         if (SelectedChat?.IsGroup != true || member is null ||
-            !await _dialog.ConfirmTransferGroupOwnershipAsync(member.DisplayName))
+            !await _confirmation.ConfirmTransferGroupOwnershipAsync(member.DisplayName))
         {
             return;
         }
@@ -565,7 +565,7 @@ public partial class MainViewModel : ObservableObject
     private async Task LeaveGroupAsync()
     {
         if (SelectedChat?.IsGroup != true ||
-            !await _dialog.ConfirmLeaveGroupAsync(SelectedChat.Title))
+            !await _confirmation.ConfirmLeaveGroupAsync(SelectedChat.Title))
         {
             return;
         }
@@ -576,7 +576,7 @@ public partial class MainViewModel : ObservableObject
         // leaving is allowed.
         var adminCount = chat.Chat.MemberPermissions?.Count(x => x.IsAdmin) ?? 0;
         var currentUserIsAdmin = (chat.Chat.MemberPermissions ?? [])
-            .FirstOrDefault(x => x.UserId == _session.CurrentUser?.Id)?.IsAdmin ?? false;
+            .FirstOrDefault(x => x.UserId == _auth.CurrentUser?.Id)?.IsAdmin ?? false;
         // The last admin of a group with other participants has to pass admin rights on before
         // leaving.
         if (chat.Chat.Participants.Count > 1 && currentUserIsAdmin && adminCount == 1)
@@ -603,7 +603,7 @@ public partial class MainViewModel : ObservableObject
     private async Task ClearChatAsync()
     {
         var chat = SelectedChat;
-        if (chat is null || !await _dialog.ConfirmClearChatAsync(chat.Title))
+        if (chat is null || !await _confirmation.ConfirmClearChatAsync(chat.Title))
         {
             return;
         }
@@ -629,7 +629,7 @@ public partial class MainViewModel : ObservableObject
     private async Task CloseChatAsync()
     {
         var chat = SelectedChat;
-        if (chat is null || !await _dialog.ConfirmCloseChatAsync(chat.Title))
+        if (chat is null || !await _confirmation.ConfirmCloseChatAsync(chat.Title))
         {
             return;
         }
@@ -654,7 +654,7 @@ public partial class MainViewModel : ObservableObject
         {
             return;
         }
-        var path = _filePicker.PickAvatar();
+        var path = _avatarFilePicker.PickAvatar();
         if (path is null)
         {
             return;

@@ -166,7 +166,7 @@ public partial class MainViewModel : ObservableObject
             chat.IsCurrentUserMember &&
             (!chat.IsGroup || chat.Chat.CanCurrentUserSend) &&
             (!chat.IsPrivate ||
-             message.Message.SenderId == _session.CurrentUser?.Id ||
+             message.Message.SenderId == _auth.CurrentUser?.Id ||
              !chat.Chat.Participants.Any(user => user.Id == message.Message.SenderId)));
 
     /// <summary>
@@ -215,7 +215,7 @@ public partial class MainViewModel : ObservableObject
                     .ToHashSet();
 
                 foreach (var user in users.Items.Where(user =>
-                    user.Id != _session.CurrentUser?.Id && !existingPeerIds.Contains(user.Id)))
+                    user.Id != _auth.CurrentUser?.Id && !existingPeerIds.Contains(user.Id)))
                 {
                     var target = new ForwardChatTargetItem(user);
                     targets.Add(target);

@@ -60,7 +60,7 @@ public partial class MainViewModel
             // A single file shows its name; several show a count, for example "3 файлов".
             UploadFileName = files.Count == 1 ? files[0].FileName : $"{files.Count} файлов";
             UploadProgress = 0;
-            await _messengerApi.UploadManyAsync(SelectedChat.Id, files.Select(x => x.Path).ToList(), caption, replyToMessageId, ct);
+            await _api.UploadManyAsync(SelectedChat.Id, files.Select(x => x.Path).ToList(), caption, replyToMessageId, ct);
             UploadProgress = 1;
             _draftChatIds.Remove(SelectedChat.Id);
             foreach (var file in files) { PendingFiles.Remove(file); DeleteTemporary(file); }
@@ -85,13 +85,13 @@ public partial class MainViewModel
         try
         {
             Status = "Скачивание " + attachment.FileName + "…";
-            await _messengerApi.DownloadAsync(attachment.Id, destination, null, ct);
+            await _api.DownloadAsync(attachment.Id, destination, null, ct);
             Status = "Файл сохранён";
         }
         catch (Exception ex) when (ex is not OperationCanceledException) { Status = ex.Message; }
     }
 
-    public Task<byte[]> GetAttachmentBytesAsync(Guid attachmentId, CancellationToken ct = default) => _messengerApi.GetAttachmentBytesAsync(attachmentId, ct);
+    public Task<byte[]> GetAttachmentBytesAsync(Guid attachmentId, CancellationToken ct = default) => _api.GetAttachmentBytesAsync(attachmentId, ct);
 
 
     public async Task SendVoiceAsync(string path, CancellationToken ct = default)
@@ -105,7 +105,7 @@ public partial class MainViewModel
             // The chat is captured before awaiting because the selection may change during the
             // upload.
             var chat = SelectedChat;
-            await _messengerApi.UploadManyAsync(chat.Id, [path], null, ReplyingTo?.Id, ct);
+            await _api.UploadManyAsync(chat.Id, [path], null, ReplyingTo?.Id, ct);
             _draftChatIds.Remove(chat.Id);
             UploadProgress = 1;
             ReplyingTo = null; PersonalReply = null;
@@ -168,7 +168,7 @@ public partial class MainViewModel
         // Candidates leave out the current user. Names starting with the query rank before names
         // that only contain it, then sort alphabetically, and at most 30 are shown.
         Replace(MentionCandidates, (SelectedChat.Chat.Participants ?? Array.Empty<UserDto>())
-            .Where(x => x.Id != _authService.CurrentUser?.Id && x.DisplayName.Contains(MentionQuery, StringComparison.OrdinalIgnoreCase))
+            .Where(x => x.Id != _auth.CurrentUser?.Id && x.DisplayName.Contains(MentionQuery, StringComparison.OrdinalIgnoreCase))
             .OrderByDescending(x => x.DisplayName.StartsWith(MentionQuery, StringComparison.OrdinalIgnoreCase))
             .ThenBy(x => x.DisplayName, StringComparer.CurrentCultureIgnoreCase).Take(30)
             .Select(CreateMentionCandidate));
@@ -181,7 +181,7 @@ public partial class MainViewModel
         // Mentions are found by display-name substring, so every participant whose "@DisplayName"
         // appears anywhere in the text is included, whether or not it was picked from the list.
         return (SelectedChat.Chat.Participants ?? Array.Empty<UserDto>())
-            .Where(x => x.Id != _authService.CurrentUser?.Id && text.Contains("@" + x.DisplayName, StringComparison.OrdinalIgnoreCase))
+            .Where(x => x.Id != _auth.CurrentUser?.Id && text.Contains("@" + x.DisplayName, StringComparison.OrdinalIgnoreCase))
             .Select(x => x.Id).ToList();
     }
 
@@ -190,8 +190,8 @@ public partial class MainViewModel
         try
         {
             await Task.Delay(400, ct);
-            var usersTask = _messengerApi.SearchUsersAsync(query, 1, 30, ct);
-            var closedChatsTask = _messengerApi.SearchClosedChatsAsync(query, ct);
+            var usersTask = _api.SearchUsersAsync(query, 1, 30, ct);
+            var closedChatsTask = _api.SearchClosedChatsAsync(query, ct);
             await Task.WhenAll(usersTask, closedChatsTask);
             // WhenAll can still finish after a newer query cancelled this one, so the check keeps
             // stale results from overwriting newer ones.
@@ -210,15 +210,15 @@ public partial class MainViewModel
         // immediate one.
         _searchDebounce?.Cancel();
         if (SearchText.Trim().Length < 2) { SearchResults.Clear(); ChatSearchResults.Clear(); return; }
-        var usersTask = _messengerApi.SearchUsersAsync(SearchText.Trim(), 1, 30, default);
-        var closedChatsTask = _messengerApi.SearchClosedChatsAsync(SearchText.Trim(), default);
+        var usersTask = _api.SearchUsersAsync(SearchText.Trim(), 1, 30, default);
+        var closedChatsTask = _api.SearchClosedChatsAsync(SearchText.Trim(), default);
         await Task.WhenAll(usersTask, closedChatsTask);
         ApplyCombinedSearch(usersTask.Result.Items, closedChatsTask.Result);
     }
 
     void ApplyCombinedSearch(IEnumerable<UserDto> users, IEnumerable<ChatDto>? closedChats = null)
     {
-        var users_list = users.Where(x => x.Id != _authService.CurrentUser?.Id).ToList();
+        var users_list = users.Where(x => x.Id != _auth.CurrentUser?.Id).ToList();
         var chats = users_list.Select(user => Chats.FirstOrDefault(chat =>
                 string.Equals(chat.Chat.Type, "Private", StringComparison.OrdinalIgnoreCase) &&
                 chat.Chat.Participants?.Any(p => p.Id == user.Id) == true))
@@ -248,7 +248,7 @@ public partial class MainViewModel
         ChatListItem? selected = null;
         await RunAsync(async () =>
         {
-            var chat = await _messengerApi.CreatePrivateChatAsync(user.Id);
+            var chat = await _api.CreatePrivateChatAsync(user.Id);
             var item = ToChatItem(chat);
             Chats.Insert(0, item);
             selected = item;
@@ -286,7 +286,7 @@ public partial class MainViewModel
 
     public async Task DeleteCallAsync(CallHistoryItem call)
     {
-        await _messengerApi.DeleteCallAsync(call.Id, default);
+        await _api.DeleteCallAsync(call.Id, default);
         Calls.Remove(call); FilteredCalls.Remove(call);
         // If the removed call was selected, the selection moves to the first remaining filtered
         // call, or to null when the list is empty.
@@ -373,7 +373,7 @@ public partial class MainViewModel
             var page = requestedPage ?? (reset ? 1 : _adminPage + 1);
             // The filter label shown in the list is translated into the key the server expects.
             var filterKey = AdminFilter == "Все пользователи" ? "Все" : AdminFilter;
-            var result = await _messengerApi.SearchAdminUsersAsync(AdminSearch.Trim(), filterKey, page, 25, ct);
+            var result = await _api.SearchAdminUsersAsync(AdminSearch.Trim(), filterKey, page, 25, ct);
             AdminTotalCount = result.TotalCount;
             AdminFilteredCount = result.FilteredCount;
             Replace(AdminUsers, result.Items);

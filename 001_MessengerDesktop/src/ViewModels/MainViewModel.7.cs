@@ -59,7 +59,7 @@ public partial class MainViewModel : ObservableObject
                 if (string.IsNullOrWhiteSpace(AdminLogin)) throw new ArgumentException("Укажите логин.");
                 ValidateManagedPassword(AdminTemporaryPassword, AdminLogin);
                 if (!AdminPasswordsMatch) throw new ArgumentException("Пароли не совпадают.");
-                await ot.CreateUserAsync(new CreateUserRequest(AdminLogin.Trim(), AdminTemporaryPassword, AdminDisplayName,
+                await _api.CreateUserAsync(new CreateUserRequest(AdminLogin.Trim(), AdminTemporaryPassword, AdminDisplayName,
                     EmptyToNull(AdminDepartment), EmptyToNull(AdminPosition), AdminRole,
                     IsAdminDutyService ? null : AdminLastName.Trim(), IsAdminDutyService ? null : AdminFirstName.Trim(), IsAdminDutyService ? null : EmptyToNull(AdminMiddleName),
                     AdminMustChangePassword, AdminAccountType, IsAdminDutyService ? AdminServiceName.Trim() : null));
@@ -67,7 +67,7 @@ public partial class MainViewModel : ObservableObject
             }
             else
             {
-                var updated = await ot.UpdateUserAsync(SelectedAdminUser.Id, new UpdateUserRequest(AdminDisplayName, EmptyToNull(AdminDepartment),
+                var updated = await _api.UpdateUserAsync(SelectedAdminUser.Id, new UpdateUserRequest(AdminDisplayName, EmptyToNull(AdminDepartment),
                     EmptyToNull(AdminPosition), AdminRole,
                     IsAdminDutyService ? null : AdminLastName.Trim(), IsAdminDutyService ? null : AdminFirstName.Trim(), IsAdminDutyService ? null : EmptyToNull(AdminMiddleName),
                     AdminAccountType, IsAdminDutyService ? AdminServiceName.Trim() : null));
@@ -126,7 +126,7 @@ public partial class MainViewModel : ObservableObject
         var userName = SelectedAdminUser.DisplayName;
         await RunAdminAsync(async () =>
         {
-            await ot.AdminActionAsync(SelectedAdminUser.Id, "reset-password", new ResetPasswordRequest(AdminTemporaryPassword, AdminMustChangePassword));
+            await _api.AdminActionAsync(SelectedAdminUser.Id, "reset-password", new ResetPasswordRequest(AdminTemporaryPassword, AdminMustChangePassword));
             AdminTemporaryPassword = AdminConfirmPassword = "";
             IsAdminPasswordResetOpen = false;
             ShowAdminNotice(AdminMustChangePassword
@@ -161,7 +161,7 @@ public partial class MainViewModel : ObservableObject
         var selectedId = SelectedAdminUser.Id;
         await RunAdminAsync(async () =>
         {
-            var value = await ot.AdminActionAsync(selectedId, action);
+            var value = await _api.AdminActionAsync(selectedId, action);
             if (action == "delete") ShowAdminNotice("Пользователь удалён из системы");
             else ShowAdminNotice($"Статус пользователя обновлён: {value}");
             await SearchAdminUsersAsync(true);
@@ -172,10 +172,10 @@ public partial class MainViewModel : ObservableObject
     private async Task DeleteAdminUserAsync(CancellationToken ct)
     {
         if (!CanDeleteSelectedAdmin || SelectedAdminUser is not { } selected) return;
-        if (!await oz.ConfirmUserDeletionAsync(selected.DisplayName, ct)) return;
+        if (!await _confirmation.ConfirmUserDeletionAsync(selected.DisplayName, ct)) return;
         await RunAdminAsync(async () =>
         {
-            await ot.DeleteUserAsync(selected.Id);
+            await _api.DeleteUserAsync(selected.Id);
             ShowAdminNotice("Пользователь удалён из системы");
             SelectedAdminUser = null;
             await SearchAdminUsersAsync(true);
@@ -261,12 +261,12 @@ public partial class MainViewModel : ObservableObject
     [RelayCommand]
     private async Task LogoutAsync()
     {
-        if (!await oz.ConfirmLogoutAsync()) return;
+        if (!await _confirmation.ConfirmLogoutAsync()) return;
         // Order matters: history sync and the realtime connection stop before logging out, so no
         // event arrives for a session already ended.
         StopHistorySynchronization();
-        await ov.StopAsync();
-        await ou.LogoutAsync();
+        await _realtime.StopAsync();
+        await _auth.LogoutAsync();
         LoggedOut?.Invoke(null);
     }
 
@@ -312,9 +312,9 @@ public partial class MainViewModel : ObservableObject
             UpdateChatPreview(message);
             // Delivery and read receipts, unread counters and pop-up notifications apply only to
             // messages from other users, never to the current user's own messages.
-            if (message.SenderId != ou.CurrentUser?.Id)
+            if (message.SenderId != _auth.CurrentUser?.Id)
             {
-                _ = ot.MarkDeliveredAsync(message.Id);
+                _ = _api.MarkDeliveredAsync(message.Id);
                 var chat = Chats.FirstOrDefault(x => x.Id == message.ChatId);
                 // An incoming message in the open chat is marked read at once and does not raise
                 // the unread counter; in any other chat the counter grows and a mention sets the
@@ -322,12 +322,12 @@ public partial class MainViewModel : ObservableObject
                 if (SelectedChat?.Id == message.ChatId)
                 {
                     if (chat is not null) chat.HasUnreadMention = false;
-                    _ = ot.MarkReadAsync(message.ChatId);
+                    _ = _api.MarkReadAsync(message.ChatId);
                 }
                 else if (chat is not null)
                 {
                     chat.UnreadCount++;
-                    if (message.Mentions?.Any(x => x.UserId == ou.CurrentUser?.Id) == true) chat.HasUnreadMention = true;
+                    if (message.Mentions?.Any(x => x.UserId == _auth.CurrentUser?.Id) == true) chat.HasUnreadMention = true;
                     RecalculateUnreadCount();
                 }
                 var attachment = message.Attachments?.FirstOrDefault();
@@ -340,7 +340,7 @@ public partial class MainViewModel : ObservableObject
                 // Audio messages always use this glyph and override any glyph chosen by
                 // BuildSidebarPreview.
                 if (audioMessage) sidebarPreviewGlyph = "\ue720";
-                if (message.Mentions?.Any(x => x.UserId == ou.CurrentUser?.Id) == true) sidebarText = $"Вас упомянули: {sidebarText}";
+                if (message.Mentions?.Any(x => x.UserId == _auth.CurrentUser?.Id) == true) sidebarText = $"Вас упомянули: {sidebarText}";
                 // System messages are titled with the chat name rather than a sender name.
                 var notificationTitle = string.Equals(message.MessageType, "System", StringComparison.OrdinalIgnoreCase)
                     ? chat?.Title ?? "Talvelio"
@@ -391,7 +391,7 @@ public partial class MainViewModel : ObservableObject
                 var chat = Chats.FirstOrDefault(x => x.Id == conference.ChatId);
                 ApplyConferenceParticipantCount(conference.ChatId, conference.Count);
                 if (chat is not null && SelectedChat?.Id != conference.ChatId) { chat.UnreadCount++; RecalculateUnreadCount(); }
-                ow.ShowMessage(chat?.Title ?? "Видеоконференция", "В группе началась видеоконференция. Откройте чат и нажмите «Присоединиться».", null, null);
+                _notifications.ShowMessage(chat?.Title ?? "Видеоконференция", "В группе началась видеоконференция. Откройте чат и нажмите «Присоединиться».", null, null);
             }
         }
         else if (value is UserAvatarChangedEvent avatar) _ = RefreshAvatarAsync(avatar.UserId);
@@ -401,7 +401,7 @@ public partial class MainViewModel : ObservableObject
         else if (value is ChatCreatedEvent chatCreated)
         {
             var chat = chatCreated.Chat;
-            if (chat.IsCurrentUserMember) _ = ov.JoinChatAsync(chat.Id);
+            if (chat.IsCurrentUserMember) _ = _realtime.JoinChatAsync(chat.Id);
             // Direct chats without any message are kept in _pendingRealtimeChats instead of the
             // sidebar, so empty chats do not appear until their first message arrives.
             if (string.Equals(chat.Type, "Group", StringComparison.OrdinalIgnoreCase) || chat.LastMessageAt is not null)
@@ -436,7 +436,7 @@ public partial class MainViewModel : ObservableObject
         {
             var chat = Chats.FirstOrDefault(x => x.Id == chatRemoved.ChatId);
             var chatName = chatRemoved.ChatName ?? chat?.Title ?? "группы";
-            ow.ShowMessage("Talvelio", $"Вы были удалены из группы «{chatName}»", null, null);
+            _notifications.ShowMessage("Talvelio", $"Вы были удалены из группы «{chatName}»", null, null);
             if (chat is not null)
             {
                 // The preview is overwritten locally before LoadChatsAsync refreshes the list.
@@ -447,7 +447,7 @@ public partial class MainViewModel : ObservableObject
             RecalculateUnreadCount();
         }
         else if (value is UserDeletedEvent userDeleted) HandleUserDeleted(userDeleted);
-        else if (value is UserStateEvent state && state.UserId == ou.CurrentUser?.Id)
+        else if (value is UserStateEvent state && state.UserId == _auth.CurrentUser?.Id)
             _ = EndSessionAsync(state.Reason == "UserDeleted" ? "Ваша учётная запись была удалена администратором." : "Ваша сессия была завершена администратором.");
     });
 
@@ -455,8 +455,8 @@ public partial class MainViewModel : ObservableObject
     {
         byte[]? avatarBytes = null;
         // The avatar is optional: any failure falls back to a notification without an image.
-        try { avatarBytes = await ox.GetAsync(senderId); } catch { }
-        ow.ShowMessage(title, text, avatarBytes, previewGlyph);
+        try { avatarBytes = await _avatars.GetAsync(senderId); } catch { }
+        _notifications.ShowMessage(title, text, avatarBytes, previewGlyph);
     }
 
     private void ReplaceCachedMessages(Guid chatId, IReadOnlyList<MessageDto> messages, bool hasMore)

@@ -98,7 +98,7 @@ public partial class MainViewModel : ObservableObject
         }
         // Replies quoting this message get their preview refreshed to the new content.
         foreach (var reply in Messages.Where(x => x.ReplyToMessageId == m.Id)) reply.UpdateReplyPreview(item);
-        }, m.SenderId == ou.CurrentUser?.Id
+        }, m.SenderId == _auth.CurrentUser?.Id
            && Messages.All(x => x.Id != m.Id));
         if (!Cache(m.ChatId).IsLoaded) _ = SynchronizeHistoryAsync(m.ChatId);
     }
@@ -181,7 +181,7 @@ public partial class MainViewModel : ObservableObject
         if (string.Equals(message.MessageType, "System",
                 StringComparison.OrdinalIgnoreCase))
             return;
-        bool ownMessage = message.SenderId == ou.CurrentUser?.Id;
+        bool ownMessage = message.SenderId == _auth.CurrentUser?.Id;
         string preview = BuildSidebarPreview(message, out string glyph);
         chat.LastMessagePreview = chat.IsGroup && !ownMessage
             ? $"{message.SenderDisplayName ?? "Участник"}: {preview}" : preview;
@@ -265,7 +265,7 @@ public partial class MainViewModel : ObservableObject
             && !string.Equals(x.MessageType, "System",
                 StringComparison.OrdinalIgnoreCase));
         if (latest is null) return;
-        bool ownMessage = latest.SenderId == ou.CurrentUser?.Id;
+        bool ownMessage = latest.SenderId == _auth.CurrentUser?.Id;
         string preview = BuildSidebarPreview(latest, out string glyph);
         item.LastMessagePreview = item.IsGroup && !ownMessage
             ? $"{latest.SenderDisplayName ?? "Участник"}: {preview}" : preview;
@@ -360,7 +360,7 @@ public partial class MainViewModel : ObservableObject
     {
         // The current user's own receipts are ignored; only other people's receipts change the
         // status of own messages.
-        if (receipt.UserId == ou.CurrentUser?.Id) return;
+        if (receipt.UserId == _auth.CurrentUser?.Id) return;
         var chat = Chats.FirstOrDefault(x => x.Id == receipt.ChatId);
         if (chat?.IsGroup == true)
         {
@@ -415,7 +415,7 @@ public partial class MainViewModel : ObservableObject
     private IEnumerable<(Guid Id, DateTimeOffset CreatedAt)> KnownOwnMessages(Guid chatId)
     {
         var cached = _messageCache.TryGetValue(chatId, out var cache)
-            ? cache.Items.Where(x => x.SenderId == ou.CurrentUser?.Id)
+            ? cache.Items.Where(x => x.SenderId == _auth.CurrentUser?.Id)
                 .Select(x => (x.Id, x.CreatedAt)) : [];
         var visible = Messages.Where(x => x.IsOwn && x.ChatId == chatId).Select(x => (x.Id, x.CreatedAt));
         // Cached and visible messages are merged and duplicate ids are removed, keeping the cached

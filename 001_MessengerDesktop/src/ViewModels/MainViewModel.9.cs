@@ -65,7 +65,7 @@ public partial class MainViewModel : ObservableObject
             replied.Attachments.Any(x => x.IsAudio) ? "Voice" : replied.Message.MessageType ?? "Text",
             replied.Attachments.FirstOrDefault()?.FileName,
             replied.IsDeleted));
-        var item = new MessageListItem(message, message.SenderId == ou.CurrentUser?.Id, replyPreview);
+        var item = new MessageListItem(message, message.SenderId == _auth.CurrentUser?.Id, replyPreview);
         if (item.IsOwn)
         {
             RememberStatus(item.Id, message.Status);
@@ -110,7 +110,7 @@ public partial class MainViewModel : ObservableObject
         {
             if (!_linkPreviewCache.TryGetValue(url, out var preview))
             {
-                preview = await ot.GetLinkPreviewAsync(url);
+                preview = await _api.GetLinkPreviewAsync(url);
                 _linkPreviewCache[url] = preview;
             }
             message.LinkPreview = preview;
@@ -133,7 +133,7 @@ public partial class MainViewModel : ObservableObject
         {
             try
             {
-                var bytes = await ot.GetAttachmentBytesAsync(attachment.Id);
+                var bytes = await _api.GetAttachmentBytesAsync(attachment.Id);
                 if (attachment.IsImage)
                 {
                     attachment.Preview = ToBitmap(bytes, 520);
@@ -266,7 +266,7 @@ public partial class MainViewModel : ObservableObject
             var dir = Path.Combine(root, "Ralnerel");
             // The cache file is per user; with no current user the id formats as empty and a
             // shared file name is used.
-            return Path.Combine(dir, $"message-statuses-{ou.CurrentUser?.Id:N}.json");
+            return Path.Combine(dir, $"message-statuses-{_auth.CurrentUser?.Id:N}.json");
         }
     }
 
@@ -319,7 +319,7 @@ public partial class MainViewModel : ObservableObject
         var title = chat.Name;
         if (string.IsNullOrWhiteSpace(title))
         {
-            title = chat.Participants?.FirstOrDefault(x => x.Id != ou.CurrentUser?.Id)?.DisplayName;
+            title = chat.Participants?.FirstOrDefault(x => x.Id != _auth.CurrentUser?.Id)?.DisplayName;
         }
 
         if (string.IsNullOrWhiteSpace(title))
@@ -339,8 +339,8 @@ public partial class MainViewModel : ObservableObject
         {
             // A message also counts as own when the sender name equals the current user's display
             // name, even if the sender id differs.
-            var own = chat.LastMessageSenderId == ou.CurrentUser?.Id
-                || string.Equals(chat.LastMessageSenderName, ou.CurrentUser?.DisplayName, StringComparison.Ordinal);
+            var own = chat.LastMessageSenderId == _auth.CurrentUser?.Id
+                || string.Equals(chat.LastMessageSenderName, _auth.CurrentUser?.DisplayName, StringComparison.Ordinal);
             var mediaText = BuildSidebarPreview(chat.LastMessageText, chat.LastMessageType, chat.LastMessageAttachmentName,
                 chat.LastMessageAttachmentMimeType, IsImageAttachment(chat.LastMessageAttachmentName, chat.LastMessageAttachmentMimeType),
                 IsAudioAttachment(chat.LastMessageAttachmentName, chat.LastMessageAttachmentMimeType), out var mediaGlyph);
@@ -367,7 +367,7 @@ public partial class MainViewModel : ObservableObject
         if (item.IsGroup)
         {
             var preview = (chat.Participants ?? [])
-                .Where(x => x.Id != ou.CurrentUser?.Id)
+                .Where(x => x.Id != _auth.CurrentUser?.Id)
                 .Select(x => x.DisplayName)
                 .Take(3)
                 .ToList();
@@ -378,7 +378,7 @@ public partial class MainViewModel : ObservableObject
             return item;
         }
 
-        var other = chat.Participants?.FirstOrDefault(x => x.Id != ou.CurrentUser?.Id);
+        var other = chat.Participants?.FirstOrDefault(x => x.Id != _auth.CurrentUser?.Id);
         // Live presence wins over the participant's stored last-seen time.
         if (other is not null && _presence.TryGetValue(other.Id, out var id))
         {
@@ -459,7 +459,7 @@ public partial class MainViewModel : ObservableObject
     {
         try
         {
-            var bytes = await ox.GetAsync(userId);
+            var bytes = await _avatars.GetAsync(userId);
             var image = bytes is null ? null : ToBitmap(bytes, 256);
             // Null is cached both for "no avatar" and for a failed load, so neither is requested
             // again until refreshed.
@@ -503,7 +503,7 @@ public partial class MainViewModel : ObservableObject
         // The cache entry is dropped first, otherwise the load result would be shadowed by the
         // stale entry for callers between the two steps.
         _avatarCache.Remove(userId);
-        if (userId == ou.CurrentUser?.Id)
+        if (userId == _auth.CurrentUser?.Id)
         {
             await LoadOwnAvatarAsync();
         }
@@ -523,7 +523,7 @@ public partial class MainViewModel : ObservableObject
             var item = new GroupMemberItem(
                 user,
                 user.Id == SelectedChat?.Chat.CreatedBy,
-                user.Id == ou.CurrentUser?.Id,
+                user.Id == _auth.CurrentUser?.Id,
                 permissions?.IsAdmin ?? false,
                 permissions?.CanSendMessages ?? true);
             if (_presence.TryGetValue(user.Id, out var presence))
@@ -558,32 +558,6 @@ public partial class MainViewModel : ObservableObject
         }
     }
 
-    private async Task LoadGroupAvatarAsync(Guid chatId)
-    {
-        try
-        {
-            var bytes = await ot.GetGroupAvatarAsync(chatId);
-            var image = bytes is null ? null : ToBitmap(bytes, 220);
-            _groupAvatarCache[chatId] = image;
-            var chat = Chats.FirstOrDefault(x => x.Id == chatId);
-            if (chat is not null)
-            {
-                chat.Avatar = image;
-            }
-
-            if (SelectedChat?.Id == chatId)
-            {
-                // Raising the change for the selected chat makes bindings on it pick up the new
-                // avatar.
-                OnPropertyChanged(nameof(SelectedChat));
-            }
-        }
-        catch
-        {
-            _groupAvatarCache[chatId] = null;
-        }
-    }
-
     private async Task RefreshGroupAvatarAsync(Guid chatId)
     {
         _groupAvatarCache.Remove(chatId);
@@ -592,5 +566,5 @@ public partial class MainViewModel : ObservableObject
 
     private bool IsPrivatePeer(ChatListItem chat, Guid userId) =>
         chat.IsPrivate &&
-        chat.Chat.Participants?.FirstOrDefault(x => x.Id != ou.CurrentUser?.Id)?.Id == userId;
+        chat.Chat.Participants?.FirstOrDefault(x => x.Id != _auth.CurrentUser?.Id)?.Id == userId;
 }

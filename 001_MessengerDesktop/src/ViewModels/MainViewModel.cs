@@ -53,9 +53,9 @@ public partial class MainViewModel : ObservableObject
     private IRealtimeService _realtime;
     private IUserNotificationService _notifications;
     private IAvatarService _avatars;
-    private IAvatarFilePicker _avatarPicker;
+    private IAvatarFilePicker _avatarFilePicker;
     private IConfirmationService _confirmation;
-    private IChatHistoryStore _localHistory;
+    private IChatHistoryStore? _historyStore;
     private IServerSettings _serverSettings;
 
     [ObservableProperty] private ChatListItem? selectedChat;
@@ -79,43 +79,8 @@ public partial class MainViewModel : ObservableObject
     [ObservableProperty] private string adminServiceName = string.Empty;
     [ObservableProperty] private string adminTemporaryPassword = string.Empty;
     [ObservableProperty] private string adminConfirmPassword = string.Empty;
-    [ObservableProperty] private bool adminMustChangePassword = true;
-    [ObservableProperty] private string adminSearch = string.Empty;
-    [ObservableProperty] private bool isAdminEditorOpen;
-    [ObservableProperty] private bool isAdminPasswordResetOpen;
-    [ObservableProperty] private int adminTotalCount;
-    [ObservableProperty] private int adminFilteredCount;
-    [ObservableProperty] private bool isAdminLoading;
-    [ObservableProperty] private bool isAdminNoticeVisible;
-    [ObservableProperty] private string adminNoticeText = string.Empty;
-    [ObservableProperty] private string adminNoticeIcon = Icons.Info;
-    [ObservableProperty] private string adminNoticeBackground = "#20DDE8FF";
-    [ObservableProperty] private string adminNoticeBorder = "#726F5BF7";
-    [ObservableProperty] private string adminNoticeForeground = "#9B8CFF";
-    [ObservableProperty] private System.Windows.Media.Imaging.BitmapImage? ownAvatar;
-    [ObservableProperty] private string settingsCurrentPassword = string.Empty;
-    [ObservableProperty] private string settingsNewPassword = string.Empty;
-    [ObservableProperty] private string settingsConfirmPassword = string.Empty;
-    [ObservableProperty] private string settingsStatus = string.Empty;
 
-    [ObservableProperty] private string profileLastName = string.Empty;
-    [ObservableProperty] private string profileFirstName = string.Empty;
-    [ObservableProperty] private string profileMiddleName = string.Empty;
-    [ObservableProperty] private string profilePhone = string.Empty;
-    [ObservableProperty] private string profileAbout = string.Empty;
-    [ObservableProperty] private bool profileValidationAttempted;
-    [ObservableProperty] private bool isEditingOwnProfile;
-    [ObservableProperty] private bool isAccountSettingsOpen;
-    [ObservableProperty] private bool isAvatarBusy;
-    [ObservableProperty] private string adminFilter = "active";
-    [ObservableProperty] private bool isUploading;
-    [ObservableProperty] private bool isLoadingMessages;
-    [ObservableProperty] private bool isOpeningChat;
-    [ObservableProperty] private bool isCallsLoading;
     private bool _refreshingAfterReconnect;
-    [ObservableProperty] private CallHistoryItem? selectedCall;
-    [ObservableProperty] private string callSearch = string.Empty;
-    [ObservableProperty] private string callFilter = "all";
     [ObservableProperty] private int totalUnreadCount;
 
     [ObservableProperty] private double uploadProgress;

@@ -33,7 +33,7 @@ public partial class MainViewModel : ObservableObject
         // The typing indicator is cleared for the chat being left; without this, other users would
         // keep seeing the user typing there.
         if (_typingChatId is { } previousChatId)
-            _ = _connection.SetTypingAsync(previousChatId, false);
+            _ = _realtime.SetTypingAsync(previousChatId, false);
 
         _typingChatId = null;
         _typingDebounce?.Cancel();
@@ -41,7 +41,7 @@ public partial class MainViewModel : ObservableObject
         // A voice recording also reports typing, so its indicator and pulse are stopped separately
         // from the text one.
         if (_voiceRecordingChatId is { } previousRecordingChatId)
-            _ = _connection.SetTypingAsync(previousRecordingChatId, false);
+            _ = _realtime.SetTypingAsync(previousRecordingChatId, false);
         _voiceRecordingChatId = null;
         _voiceRecordingPulse?.Cancel();
         _voiceRecordingPulse?.Dispose();
@@ -105,7 +105,7 @@ public partial class MainViewModel : ObservableObject
             newValue.UnreadCount = 0;
             newValue.HasUnreadMention = false;
             RecalculateUnreadCount();
-            _ = _connection.JoinChatAsync(newValue.Id);
+            _ = _realtime.JoinChatAsync(newValue.Id);
             LoadMessagesAsync(newValue, selectionVersion);
         }
         else
@@ -161,13 +161,13 @@ public partial class MainViewModel : ObservableObject
         if (SelectedChat is null || !CanSendToSelectedChat) return;
         if (string.IsNullOrEmpty(value))
         {
-            if (_typingChatId is { } chatId) _ = _connection.SetTypingAsync(chatId, false);
+            if (_typingChatId is { } chatId) _ = _realtime.SetTypingAsync(chatId, false);
             _typingChatId = null;
             return;
         }
 
         _typingChatId = SelectedChat.Id;
-        _ = _connection.SetTypingAsync(SelectedChat.Id, true);
+        _ = _realtime.SetTypingAsync(SelectedChat.Id, true);
         _ = StopTypingAfterDelayAsync(SelectedChat.Id, _typingDebounce.Token);
     }
 
