@@ -40,7 +40,7 @@ public partial class MainWindow : Window
                     return false;
                 }
 
-                vm.AddPendingFiles(files, showCaptureEditor: false);
+                vm.AddPendingFiles(files, isTemporary: false);
                 return true;
             }
 
@@ -71,7 +71,7 @@ public partial class MainWindow : Window
                     await stream.FlushAsync();
                 }
 
-                vm.AddPendingFiles([temporary], showCaptureEditor: true);
+                vm.AddPendingFiles([temporary], isTemporary: true);
             }
             catch
             {

@@ -2,9 +2,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Shapes;
-using Messenger.Desktop.Client.Features.Audio;
-using Messenger.Desktop.Client.Features.Composer;
-using Messenger.Desktop.Client.Features.Emoji;
 
 namespace Messenger.Desktop;
 

@@ -125,4 +125,13 @@ public partial class MainViewModel : ObservableObject
         }
         catch { _groupAvatarCache[chatId] = null; }
     }
+
+    /// <summary>
+    /// While a chat opens, its latest window is being laid out and the window does not follow new
+    /// messages to the bottom by itself.
+    /// </summary>
+    public ChatMessageLoadMode MessageLoadMode => IsOpeningChat ? ChatMessageLoadMode.LatestWindow : ChatMessageLoadMode.Incremental;
+
+    private static void LogClientError(Exception exception, string operation) =>
+        Serilog.Log.Warning(exception, "Ошибка клиента: {Operation}", operation);
 }
