@@ -36,6 +36,8 @@ public partial class ChatListItem : ObservableObject
 
     public bool IsCurrentUserMember => Chat.IsCurrentUserMember;
 
+    public DateTimeOffset? LastMessageAt => Chat.LastMessageAt;
+
     public string SidebarUpdatedAtText
     {
         get

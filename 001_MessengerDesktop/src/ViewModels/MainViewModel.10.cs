@@ -113,7 +113,7 @@ public partial class MainViewModel : ObservableObject
         }
     }
 
-    private static (string LastName, string FirstName, string MiddleName) SplitName(UserDto user)
+    private static (string Last, string First, string Middle) SplitName(UserDto user)
     {
         // Explicit name fields win; only when both last and first are blank is the display name
         // split.

@@ -34,7 +34,7 @@ public partial class MainViewModel : ObservableObject
                 var createdChat = await _api.CreatePrivateChatAsync(user.Id);
                 // Only one message is fetched so the new chat's sidebar preview can show the
                 // latest message; with none, the chat is used as returned.
-                var created = await _api.GetMessagesAsync(createdChat.Id, limit: 1);
+                var created = await _api.GetMessagesAsync(createdChat.Id, pageSize: 1);
                 var latest = created.Items.FirstOrDefault();
                 var chat = latest is null
                     ? createdChat

@@ -166,7 +166,7 @@ public partial class MainViewModel : ObservableObject
             {
                 // Only messages from other users count as unread, and only when the chat is not
                 // the one currently open.
-                item.UnreadCount += messages.Count(x => !x.IsMyMessage);
+                item.UnreadCount += messages.Count(x => x.SenderId != _auth.CurrentUser?.Id);
                 RecalculateUnreadCount();
             }
         }

@@ -71,7 +71,7 @@ public partial class MainViewModel : ObservableObject
             _typingChatId = null;
             _typingDebounce?.Cancel();
             _voiceRecordingChatId = SelectedChat.Id;
-            await _realtime.SetTypingAsync(SelectedChat.Id, true, activityType: "recording-voice");
+            await _realtime.SetTypingAsync(SelectedChat.Id, true, activity: "recording-voice");
             // Any earlier pulse loop is stopped before a new one starts, so at most one keep-alive
             // loop runs.
             _voiceRecordingPulse?.Cancel();
@@ -108,7 +108,7 @@ public partial class MainViewModel : ObservableObject
             while (!ct.IsCancellationRequested)
             {
                 await Task.Delay(TimeSpan.FromSeconds(2), ct);
-                await _realtime.SetTypingAsync(chatId, true, ct, activityType: "recording-voice");
+                await _realtime.SetTypingAsync(chatId, true, ct, activity: "recording-voice");
             }
         }
         catch (OperationCanceledException)
@@ -582,7 +582,7 @@ public partial class MainViewModel : ObservableObject
         if (chat.Chat.Participants.Count > 1 && currentUserIsAdmin && adminCount == 1)
         {
             Status = "Вы единственный администратор группы. Перед выходом назначьте другого администратора.";
-            WhatsAppDialog.Warn(Application.Current.MainWindow, "Нельзя покинуть группу", "Вы единственный администратор группы. Перед выходом назначьте другого администратора.");
+            WhatsAppDialog.Warn(System.Windows.Application.Current.MainWindow, "Нельзя покинуть группу", "Вы единственный администратор группы. Перед выходом назначьте другого администратора.");
             return;
         }
         try
@@ -595,7 +595,7 @@ public partial class MainViewModel : ObservableObject
         catch (Exception ex)
         {
             Status = ex.Message;
-            WhatsAppDialog.Warn(Application.Current.MainWindow, "Не удалось покинуть группу", ex.Message);
+            WhatsAppDialog.Warn(System.Windows.Application.Current.MainWindow, "Не удалось покинуть группу", ex.Message);
         }
     }
 

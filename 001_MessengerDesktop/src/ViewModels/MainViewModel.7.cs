@@ -161,7 +161,16 @@ public partial class MainViewModel : ObservableObject
         var selectedId = SelectedAdminUser.Id;
         await RunAdminAsync(async () =>
         {
-            var value = await _api.AdminActionAsync(selectedId, action);
+            await _api.AdminActionAsync(selectedId, action);
+            var value = action switch
+            {
+                "activate" => "активен",
+                "deactivate" => "отключён",
+                "block" => "заблокирован",
+                "unblock" => "разблокирован",
+                "revoke-sessions" => "сеансы завершены",
+                _ => action,
+            };
             if (action == "delete") ShowAdminNotice("Пользователь удалён из системы");
             else ShowAdminNotice($"Статус пользователя обновлён: {value}");
             await SearchAdminUsersAsync(true);

@@ -213,6 +213,7 @@ public partial class ForwardChatTargetItem : ObservableObject
 {
     public ForwardChatTargetItem(ChatListItem chat)
     {
+        ExistingChat = chat;
         ChatId = chat.Id;
         Title = chat.Title;
         Subtitle = chat.IsGroup ? "Группа" : "Личный чат";
@@ -226,6 +227,8 @@ public partial class ForwardChatTargetItem : ObservableObject
         Subtitle = string.IsNullOrWhiteSpace(user.Department) ? "Сотрудник" : user.Department;
     }
 
+    /// <summary>The chat list entry this target was made from; null for a person without a chat yet.</summary>
+    public ChatListItem? ExistingChat { get; }
     public Guid? ChatId { get; }
     public Guid? UserId { get; }
     /// <summary>
