@@ -84,7 +84,7 @@ public partial class MainViewModel : ObservableObject
             var readStarted = Stopwatch.GetTimestamp();
             try
             {
-                local = await _historyStore.ReadLatestAsync(account, chatId, MessagePageSize, _historyLifetime.Token).ConfigureAwait(false);
+                local = await _historyStore.ReadLatestAsync(account, chatId, MessagePageSize, _historyLifetime.Token);
                 CacheDiagnostics.Local(chatId, local?.Messages.Count ?? 0, Stopwatch.GetElapsedTime(readStarted),
                     "latest", local is null ? "MISS" : "HIT");
             }
@@ -115,10 +115,10 @@ public partial class MainViewModel : ObservableObject
                     }
 
                     _messageCache[chatId] = new CachedMessages().Seed(local.Messages, local.HasMore,
-                        local.SyncCursor, local.ClearedAt);
+                        local.Cursor, local.ClearedAt);
                     if (selected)
                     {
-                        UpdateMessageBatch(chatId, () => Messages.ReplaceWith(loaded.Select(item => new MessageListItem(item))));
+                        UpdateMessageBatch(chatId, () => Messages.ReplaceAll(loaded.Select(ToMessageItem)));
                         _hasMoreMessages = local.HasMore;
                         OnPropertyChanged(nameof(HasMoreMessages));
                     }
@@ -193,13 +193,13 @@ public partial class MainViewModel : ObservableObject
         var more = (hasMore ?? cache.HasMore) || source.Count > desired.Length;
 
         // Не перезагружать страницу, если её содержимое не изменилось: это сохраняет прокрутку и выделение.
-        if (Messages.Count == desired.Length && Messages.Select(item => item.Dto).Zip(desired).All(pair => PersistedMessageComparer.Instance.Equals(pair.First, pair.Second)))
+        if (Messages.Count == desired.Length && Messages.Select(item => item.Message).Zip(desired).All(pair => PersistedMessageComparer.Instance.Equals(pair.First, pair.Second)))
         {
             if (_hasMoreMessages != more) { _hasMoreMessages = more; OnPropertyChanged(nameof(HasMoreMessages)); }
             return;
         }
 
-        UpdateMessageBatch(chatId, () => Messages.ReplaceWith(desired.Select(item => new MessageListItem(item))));
+        UpdateMessageBatch(chatId, () => Messages.ReplaceAll(desired.Select(ToMessageItem)));
     }
 
     private void UpdateMessageBatch(Guid chatId, Action update, bool forceFollow = false)
