@@ -8,10 +8,8 @@ public sealed class ConfirmationService : Messenger.Desktop.Application.IConfirm
         // Cancellation is checked only once, before the dialog opens; a token cancelled while the
         // modal dialog is up has no effect on it.
         var owner = System.Windows.Application.Current.Windows.OfType<MainWindow>().FirstOrDefault(x => x.IsActive) ?? System.Windows.Application.Current.MainWindow;
-        var dialog = new LogoutConfirmationDialog { Owner = owner };
-        // ShowDialog returns null or false when the dialog is closed or cancelled, so only an
-        // explicit true counts as confirmation.
-        var result = dialog.ShowDialog() == true;
+        // The yes/no dialog counts only an explicit confirmation; closing or cancelling it is a no.
+        var result = WhatsAppDialog.Confirm(owner, "Выход", "Выйти из учётной записи на этом компьютере?", "Выйти");
         return Task.FromResult(result);
     }
 
