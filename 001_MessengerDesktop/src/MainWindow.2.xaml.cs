@@ -365,6 +365,9 @@ public partial class MainWindow
     public MainWindow(MainViewModel vm, IServiceProvider services)
     {
         InitializeComponent();
+        CollectLayoutArrays();
+        AttachLayoutHandlers();
+        ConnectPasswordInputs(vm);
         DataContext = vm;
         _services = services;
         _realtime = services.GetRequiredService<IRealtimeService>();

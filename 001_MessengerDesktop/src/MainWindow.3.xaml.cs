@@ -176,23 +176,17 @@ public partial class MainWindow : Window
         var video = CreateCallHistoryMenuItem("video", "Видеовызов", null);
         video.Click += (_, _) => StartCallFromHistory(call, true);
         var message = CreateCallHistoryMenuItem("message", "Написать", null);
-        message.Click += (_, _) =>
+        message.Click += async (_, _) =>
         {
-            // Falls back to finding the contact by the call's peer id. If no contact matches,
-            // nothing happens.
-            vm.SelectedContact ??= vm.Contacts.FirstOrDefault(x => x.Id == call.OtherUserId);
-            if (vm.SelectedContact is not null)
-            {
-                vm.MainTabIndex = 0;
-                vm.SelectedSearchChat = null;
-                vm.SelectedSearchUser = vm.SelectedContact;
-            }
+            // The chat with the call's peer opens on the chats tab.
+            NavigationTabs.SelectedIndex = 0;
+            await vm.OpenCallChatAsync(call);
         };
         var profile = CreateCallHistoryMenuItem("profile", "Просмотреть профиль", null);
-        profile.Click += async (_, _) => await vm.OpenCallHistoryProfileAsync(call);
+        profile.Click += (_, _) => vm.OpenCallProfile(call);
         var delete = CreateCallHistoryMenuItem("delete", "Удалить запись", Brushes.Crimson);
         delete.Foreground = Brushes.Crimson;
-        delete.Click += async (_, _) => await vm.DeleteCallHistoryAsync(call);
+        delete.Click += async (_, _) => await vm.DeleteCallAsync(call);
 
         menu.Items.Add(audio);
         menu.Items.Add(video);
