@@ -119,4 +119,27 @@ public sealed class RulesTests
         foreach (var type in services.Where(d => !d.ServiceType.IsGenericTypeDefinition).Select(d => d.ServiceType).Distinct())
             Assert.NotNull(provider.GetService(type));
     }
+
+    [Fact]
+    public async Task ReadLatest_GivesTheNewestMessagesInOrder_AndTellsWhenMoreAreStored()
+    {
+        var chatId = Guid.NewGuid();
+        var start = DateTimeOffset.UtcNow;
+        var messages = Enumerable.Range(1, 5).Reverse()
+            .Select(i => new MessageDto(Guid.NewGuid(), chatId, Guid.NewGuid(), "", "m" + i, start.AddMinutes(i), null, "Sent", null, [])).ToArray();
+        IChatHistoryStore store = new StoredHistory(new LocalChatHistory(messages, false, "42", start));
+        var account = new HistoryAccount("http://chat.example.org/", Guid.NewGuid());
+        var latest = await store.ReadLatestAsync(account, chatId, 2);
+        Assert.Equal(["m4", "m5"], latest!.Messages.Select(m => m.Text));
+        Assert.Equal((true, "42", start), (latest.HasMore, latest.Cursor, latest.ClearedAt));
+        Assert.False((await store.ReadLatestAsync(account, chatId, 5))!.HasMore);
+        Assert.Null(await ((IChatHistoryStore)new StoredHistory(null)).ReadLatestAsync(account, chatId, 2));
+    }
+
+    private sealed class StoredHistory(LocalChatHistory? history) : IChatHistoryStore
+    {
+        public Task<LocalChatHistory> LoadAsync(HistoryAccount account, Guid chatId, CancellationToken cancellationToken = default) => Task.FromResult(history!);
+        public Task SaveAsync(HistoryAccount account, Guid chatId, LocalChatHistory history, CancellationToken cancellationToken = default) => Task.CompletedTask;
+        public Task RemoveAsync(HistoryAccount account, Guid chatId, CancellationToken cancellationToken = default) => Task.CompletedTask;
+    }
 }
