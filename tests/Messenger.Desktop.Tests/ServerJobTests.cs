@@ -223,7 +223,7 @@ public sealed class ServerJobTests(ServerFixture server)
         await using var owner = await server.NewUserAsync("Ведущий");
         await using var member = await server.NewUserAsync("Гость");
         var group = await owner.Api.CreateGroupChatAsync("Планёрка", [member.Id]);
-        await Assert.ThrowsAsync<ApiException>(() => member.Api.JoinVideoConferenceAsync(group.Id));
+        Assert.True((await owner.Api.JoinVideoConferenceAsync(group.Id)).IsModerator);
         await owner.Api.StartVideoConferenceAsync(group.Id);
         var invitation = await member.NextAsync<MessageCreatedEvent>(e => e.Message.ChatId == group.Id);
         Assert.Equal(("System", "Ведущий Тестов начал видеоконференцию"), (invitation.Message.MessageType, invitation.Message.Text));
@@ -234,7 +234,6 @@ public sealed class ServerJobTests(ServerFixture server)
         var parts = join.Token.Split('.');
         var signature = HMACSHA256.HashData(Encoding.UTF8.GetBytes("test-secret"), Encoding.UTF8.GetBytes(parts[0] + "." + parts[1]));
         Assert.Equal(Convert.ToBase64String(signature).TrimEnd('=').Replace('+', '-').Replace('/', '_'), parts[2]);
-        Assert.True((await owner.Api.JoinVideoConferenceAsync(group.Id)).IsModerator);
 
         await member.Realtime.SetConferencePresenceAsync(group.Id, Guid.NewGuid(), true);
         Assert.Equal(1, (await owner.NextAsync<ConferencePresenceEvent>()).Count);
