@@ -25,9 +25,7 @@ public sealed class AuthService(HttpClient http, IServerSettings settings, ISess
         using var response = await http.PostAsJsonAsync(Absolute("api/auth/login"), new LoginRequest(login, password, DeviceName), cancellationToken);
         var tokens = await response.ReadRequiredAsync<LoginResponse>(cancellationToken);
         _session = new SessionSnapshot(settings.Current!, tokens);
-        // A temporary password only lets the user change it, so that session is not kept for the
-        // next start.
-        if (!tokens.MustChangePassword) await sessions.SaveAsync(_session, cancellationToken);
+        await PersistAsync(cancellationToken);
         return tokens;
     }
 
@@ -91,7 +89,7 @@ public sealed class AuthService(HttpClient http, IServerSettings settings, ISess
             if (response.StatusCode is HttpStatusCode.Unauthorized or HttpStatusCode.Forbidden or HttpStatusCode.BadRequest) return null;
             var tokens = await response.ReadRequiredAsync<LoginResponse>(cancellationToken);
             _session = session with { Tokens = tokens };
-            if (!tokens.MustChangePassword) await sessions.SaveAsync(_session, cancellationToken);
+            await PersistAsync(cancellationToken);
             return tokens.AccessToken;
         }
         finally { _refreshLock.Release(); }
@@ -101,8 +99,15 @@ public sealed class AuthService(HttpClient http, IServerSettings settings, ISess
     {
         if (_session is null) return;
         _session = _session with { Tokens = _session.Tokens with { User = user } };
-        if (!_session.Tokens.MustChangePassword) await sessions.SaveAsync(_session, cancellationToken);
+        await PersistAsync(cancellationToken);
     }
+
+    /// <summary>
+    /// Keeps the session for the next start; a temporary password only lets the user change it,
+    /// so such a session is not kept.
+    /// </summary>
+    private Task PersistAsync(CancellationToken cancellationToken) =>
+        _session is { Tokens.MustChangePassword: false } session ? sessions.SaveAsync(session, cancellationToken) : Task.CompletedTask;
 
     private Uri Absolute(string path) => new(settings.Current ?? throw new InvalidOperationException("Адрес сервера не задан."), path);
 }
