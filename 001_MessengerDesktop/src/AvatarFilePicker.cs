@@ -1,6 +1,11 @@
+using System.IO;
+
 namespace Messenger.Desktop;
 
-/// <summary>The image open-file dialog for choosing an avatar.</summary>
+/// <summary>
+/// The image open-file dialog for choosing an avatar. It hands back a temporary copy of the chosen
+/// image, because the view model deletes the path it gets once the upload is done.
+/// </summary>
 public sealed class AvatarFilePicker : Application.IAvatarFilePicker
 {
     public string? PickAvatar()
@@ -10,6 +15,12 @@ public sealed class AvatarFilePicker : Application.IAvatarFilePicker
             Title = "Выберите изображение",
             Filter = "Изображения (*.jpg, *.jpeg, *.png, *.webp)|*.jpg;*.jpeg;*.png;*.webp",
         };
-        return dialog.ShowDialog() == true ? dialog.FileName : null;
+        if (dialog.ShowDialog() != true)
+        {
+            return null;
+        }
+        var copy = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + Path.GetExtension(dialog.FileName));
+        File.Copy(dialog.FileName, copy);
+        return copy;
     }
 }

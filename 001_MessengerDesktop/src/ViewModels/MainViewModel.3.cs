@@ -526,7 +526,7 @@ public partial class MainViewModel : ObservableObject
             SettingsCurrentPassword = SettingsNewPassword = SettingsConfirmPassword = "";
             // After a successful change the fields are cleared and the session ends, so the user
             // must sign in with the new password.
-            LoggedOut?.Invoke("Пароль изменён. Войдите снова.");
+            await EndSessionAsync("Пароль изменён. Войдите снова.");
         }
         catch (Exception ex)
         {

@@ -767,6 +767,8 @@ public partial class MainViewModel : ObservableObject
         ProfileInfoOverride = user;
         ProfileInfoAvatar = null;
         OnPropertyChanged(nameof(ProfileInfoUser));
+        OnPropertyChanged(nameof(ProfileInfoPhone));
+        OnPropertyChanged(nameof(ProfileInfoAbout));
         IsProfileInfoOpen = true;
     }
 

@@ -75,7 +75,7 @@ public partial class MainViewModel : ObservableObject
         if (m is null) return;
         // Messages at or before the chat's clear time are ignored, so late or replayed events
         // cannot bring back a cleared history.
-        if (IsClear(m.ChatId, m.CreatedAt)) return;
+        if (Cache(m.ChatId).ClearedAt is { } clearedAt && m.CreatedAt <= clearedAt) return;
         // An upsert undoes any earlier deletion recorded in the journals, so a message that is
         // deleted and then re-sent ends up present.
         foreach (var journal in Journals(m.ChatId)) { journal.Deleted.Remove(m.Id); journal.Messages[m.Id] = m; }

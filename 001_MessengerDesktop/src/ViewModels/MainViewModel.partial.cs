@@ -234,7 +234,12 @@ public partial class MainViewModel : ObservableObject
         QueueAdminSearch();
     }
     partial void OnAdminFilteredCountChanged(int value) => OnPropertyChanged(nameof(IsAdminNoResultsVisible));
-    partial void OnIsAdminLoadingChanged(bool value) => OnPropertyChanged(nameof(IsAdminNoResultsVisible));
+    partial void OnIsAdminLoadingChanged(bool value)
+    {
+        OnPropertyChanged(nameof(IsAdminNoResultsVisible));
+        OnPropertyChanged(nameof(CanGoPreviousAdminPage));
+        OnPropertyChanged(nameof(CanGoNextAdminPage));
+    }
 
     partial void OnOwnAvatarChanged(BitmapImage? value) => OnPropertyChanged(nameof(HasOwnAvatar));
     partial void OnSettingsCurrentPasswordChanged(string value) => NotifySettingsPasswordValidation();
