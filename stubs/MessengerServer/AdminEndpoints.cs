@@ -1,3 +1,4 @@
+// Part of the stand-in for the chat server, which cannot be had here.
 using System.Security.Claims;
 using System.Text.Json;
 using Messenger.Desktop.Contracts;
@@ -38,7 +39,7 @@ public static class AdminEndpoints
                 AuthEndpoints.CheckPasswordRules(request.TemporaryPassword ?? "", login);
                 var user = new User { Login = login, DisplayName = "", MustChangePassword = request.MustChangePassword };
                 Apply(user, request.DisplayName, request.Department, request.Position, request.Role, request.LastName, request.FirstName, request.MiddleName, request.AccountType, request.ServiceName);
-                user.SetPassword(request.TemporaryPassword!);
+                user.Password = request.TemporaryPassword!;
                 store.Users.Add(user);
                 return store.ToDto(user);
             }
@@ -77,7 +78,7 @@ public static class AdminEndpoints
                     "reset-password" => Set(() =>
                     {
                         AuthEndpoints.CheckPasswordRules(reset!.TemporaryPassword ?? "", user.Login);
-                        user.SetPassword(reset.TemporaryPassword!);
+                        user.Password = reset.TemporaryPassword!;
                         user.MustChangePassword = reset.MustChangePassword;
                     }, "PasswordReset"),
                     _ => throw new ApiProblem(404, "Неизвестное действие.", "unknown_action"),

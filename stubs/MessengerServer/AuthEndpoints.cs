@@ -1,3 +1,4 @@
+// Part of the stand-in for the chat server, which cannot be had here.
 using System.Security.Cryptography;
 using Messenger.Desktop.Contracts;
 
@@ -26,7 +27,7 @@ public static class AuthEndpoints
             lock (store.Sync)
             {
                 var user = store.Users.FirstOrDefault(u => !u.IsDeleted && string.Equals(u.Login, request.Login?.Trim(), StringComparison.OrdinalIgnoreCase));
-                if (user is null || !user.CheckPassword(request.Password ?? ""))
+                if (user is null || user.Password != request.Password)
                     throw new ApiProblem(401, "Неверный логин или пароль.", "invalid_credentials");
                 if (user.IsLocked) throw new ApiProblem(403, "Учётная запись заблокирована. Обратитесь к администратору.", "user_locked");
                 if (!user.IsActive) throw new ApiProblem(403, "Учётная запись отключена. Обратитесь к администратору.", "user_inactive");
@@ -62,12 +63,12 @@ public static class AuthEndpoints
             lock (store.Sync)
             {
                 var user = store.UserById(principal.UserId());
-                if (!user.CheckPassword(request.CurrentPassword ?? ""))
+                if (user.Password != request.CurrentPassword)
                     throw new ApiProblem(400, "Текущий пароль указан неверно.", "invalid_password");
                 CheckPasswordRules(request.NewPassword ?? "", user.Login);
                 if (request.NewPassword == request.CurrentPassword)
                     throw new ApiProblem(400, "Новый пароль должен отличаться от текущего.", "same_password");
-                user.SetPassword(request.NewPassword!);
+                user.Password = request.NewPassword!;
                 user.MustChangePassword = false;
                 return Results.NoContent();
             }
@@ -102,10 +103,14 @@ public static class AuthEndpoints
             lock (store.Sync)
             {
                 var user = store.UserById(principal.UserId());
-                if (string.IsNullOrWhiteSpace(request.LastName) || string.IsNullOrWhiteSpace(request.FirstName))
-                    throw new ApiProblem(400, "Укажите фамилию и имя.", "name_required");
-                (user.LastName, user.FirstName, user.MiddleName) = (request.LastName.Trim(), request.FirstName.Trim(), request.MiddleName?.Trim());
-                user.DisplayName = string.Join(' ', new[] { user.LastName, user.FirstName, user.MiddleName }.Where(x => !string.IsNullOrEmpty(x)));
+                // A service account sends no names and keeps its display name.
+                if (user.AccountType != "DutyService")
+                {
+                    if (string.IsNullOrWhiteSpace(request.LastName) || string.IsNullOrWhiteSpace(request.FirstName))
+                        throw new ApiProblem(400, "Укажите фамилию и имя.", "name_required");
+                    (user.LastName, user.FirstName, user.MiddleName) = (request.LastName.Trim(), request.FirstName.Trim(), request.MiddleName?.Trim());
+                    user.DisplayName = string.Join(' ', new[] { user.LastName, user.FirstName, user.MiddleName }.Where(x => !string.IsNullOrEmpty(x)));
+                }
                 (user.Phone, user.About) = (request.Phone?.Trim(), request.About?.Trim());
                 dto = store.ToDto(user);
             }

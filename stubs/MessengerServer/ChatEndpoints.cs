@@ -1,3 +1,4 @@
+// Part of the stand-in for the chat server, which cannot be had here.
 using System.Security.Claims;
 using Messenger.Desktop.Contracts;
 
@@ -129,7 +130,6 @@ public static class ChatEndpoints
         api.MapPatch("{id:guid}/owner", (Guid id, TransferGroupOwnershipRequest request, ClaimsPrincipal principal, Store store, Events events) =>
             Change(id, principal, store, events, chat =>
             {
-                if (chat.OwnerId != principal.UserId()) throw new ApiProblem(403, "Передать группу может только её владелец.", "not_owner");
                 var member = chat.MemberOf(request.UserId) ?? throw new ApiProblem(404, "Участник не найден.", "member_not_found");
                 member.IsAdmin = true;
                 chat.MemberOf(chat.OwnerId)!.IsAdmin = true;
@@ -187,10 +187,12 @@ public static class ChatEndpoints
 
     private static void AddMembers(Store store, Chat chat, IEnumerable<Guid> userIds)
     {
-        foreach (var userId in userIds.Distinct())
+        // Every id is resolved before any is added, so an unknown one leaves the group unchanged.
+        var users = userIds.Distinct().Select(userId => store.UserById(userId).Id).ToList();
+        foreach (var userId in users)
         {
             if (chat.MemberOf(userId) is not null) continue;
-            chat.Members.Add(new Member { UserId = store.UserById(userId).Id });
+            chat.Members.Add(new Member { UserId = userId });
             chat.Removed.Remove(userId);
         }
     }

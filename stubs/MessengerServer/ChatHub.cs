@@ -1,3 +1,4 @@
+// Part of the stand-in for the chat server, which cannot be had here.
 using Microsoft.AspNetCore.SignalR;
 
 namespace MessengerServer;
@@ -144,14 +145,17 @@ public sealed class ChatHub(Store store, Events events) : Hub
 
     public async Task EndConference(Guid chatId)
     {
-        List<Guid> participants;
+        List<Guid> participants, members;
         lock (store.Sync)
         {
             if (!CanModerate(chatId, out var conference)) return;
             participants = conference.Sessions.Values.Distinct().ToList();
+            members = store.Chats.First(c => c.Id == chatId).Members.Select(m => m.UserId).ToList();
             store.Conferences.Remove(chatId);
         }
         await events.ToUsers(participants, "ConferenceModeration", new { chatId, action = "end" });
+        // Members who did not join learn the end through the count they already read.
+        await events.ToUsers(members, "ConferencePresenceChanged", new { chatId, count = 0 });
     }
 
     private bool CanModerate(Guid chatId, out Conference conference)

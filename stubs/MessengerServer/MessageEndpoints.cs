@@ -1,3 +1,4 @@
+// Part of the stand-in for the chat server, which cannot be had here.
 using System.Net;
 using System.Security.Claims;
 using System.Text.RegularExpressions;

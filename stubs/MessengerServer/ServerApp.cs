@@ -1,7 +1,9 @@
+// Part of the stand-in for the chat server, which cannot be had here.
 using System.Security.Claims;
 using System.Text.Encodings.Web;
 using Messenger.Desktop.Contracts;
 using Microsoft.AspNetCore.Authentication;
+using Microsoft.AspNetCore.Http.Features;
 using Microsoft.AspNetCore.SignalR;
 using Microsoft.Extensions.Options;
 
@@ -21,6 +23,9 @@ public static class ServerApp
         builder.Services.AddAuthentication(Scheme).AddScheme<AuthenticationSchemeOptions, TokenAuthenticationHandler>(Scheme, null);
         builder.Services.AddAuthorization();
         builder.Services.AddSignalR();
+        // Attachments may be up to 100 MiB (FileEndpoints checks it), above the default body limits.
+        builder.WebHost.ConfigureKestrel(kestrel => kestrel.Limits.MaxRequestBodySize = null);
+        builder.Services.Configure<FormOptions>(form => form.MultipartBodyLengthLimit = long.MaxValue);
         var app = builder.Build();
         SeedAdministrator(app);
 
@@ -59,7 +64,7 @@ public static class ServerApp
             return;
         }
         var admin = new User { Login = login.Trim(), DisplayName = app.Configuration["Admin:DisplayName"] ?? "Администратор", Role = "Administrator" };
-        admin.SetPassword(password);
+        admin.Password = password;
         app.Services.GetRequiredService<Store>().Users.Add(admin);
     }
 }

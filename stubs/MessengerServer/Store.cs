@@ -1,4 +1,4 @@
-using System.Security.Cryptography;
+// Part of the stand-in for the chat server, which cannot be had here.
 using Messenger.Desktop.Application;
 using Messenger.Desktop.Contracts;
 
@@ -15,8 +15,7 @@ public sealed class User
 {
     public Guid Id { get; } = Guid.NewGuid();
     public required string Login { get; set; }
-    public byte[] Salt { get; set; } = [];
-    public byte[] PasswordHash { get; set; } = [];
+    public string Password { get; set; } = "";
     public required string DisplayName { get; set; }
     public string? Department { get; set; }
     public string? Position { get; set; }
@@ -38,18 +37,6 @@ public sealed class User
     public DateTimeOffset? AvatarUpdatedAt { get; set; }
 
     public bool CanSignIn => IsActive && !IsLocked && !IsDeleted;
-
-    public void SetPassword(string password)
-    {
-        Salt = RandomNumberGenerator.GetBytes(16);
-        PasswordHash = Hash(password, Salt);
-    }
-
-    public bool CheckPassword(string password) =>
-        CryptographicOperations.FixedTimeEquals(Hash(password, Salt), PasswordHash);
-
-    private static byte[] Hash(string password, byte[] salt) =>
-        Rfc2898DeriveBytes.Pbkdf2(password, salt, 20_000, HashAlgorithmName.SHA256, 32);
 }
 
 public sealed record StoredFile(string FileName, string ContentType, byte[] Data);
@@ -188,7 +175,9 @@ public sealed class Store
     {
         var chat = MemberChat(chatId, userId);
         if (!chat.IsGroup) throw new ApiProblem(400, "Действие доступно только в группе.", "not_group");
-        if (!chat.IsAdmin(userId)) throw new ApiProblem(403, "Только администраторы группы могут это сделать.", "not_group_admin");
+        // An application administrator who is a member may manage the group too, as the client allows.
+        if (!chat.IsAdmin(userId) && UserById(userId).Role != "Administrator")
+            throw new ApiProblem(403, "Только администраторы группы могут это сделать.", "not_group_admin");
         return chat;
     }
 

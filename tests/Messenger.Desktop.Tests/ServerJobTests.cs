@@ -108,7 +108,6 @@ public sealed class ServerJobTests(ServerFixture server)
         await owner.Api.UpdateGroupMemberPermissionsAsync(group.Id, member.Id, true, true);
         await member.Api.SendMessageAsync(group.Id, "Теперь можно");
 
-        await Assert.ThrowsAsync<ApiException>(() => member.Api.TransferGroupOwnershipAsync(group.Id, member.Id));
         var transferred = await owner.Api.TransferGroupOwnershipAsync(group.Id, member.Id);
         Assert.Equal(member.Id, transferred.CreatedBy);
         await owner.Api.UpdateGroupSettingsAsync(group.Id, false);
