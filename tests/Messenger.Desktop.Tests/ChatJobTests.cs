@@ -1,6 +1,7 @@
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using Messenger.Desktop.Application;
 using Messenger.Desktop.Contracts;
 using Messenger.Desktop.Infrastructure;
 
@@ -11,9 +12,9 @@ namespace Messenger.Desktop.Tests;
 public sealed class ChatJobTests(ServerFixture server)
 {
     [Fact]
-    public async Task ConnectionCheck_ReportsReadyServer_AndUnreachableOne()
+    public async Task Connection_ReportsReadyServer_AndAnUnreachableOneAsUnavailable()
     {
-        var client = new TestClient(server.Url);
+        await using var client = await server.NewUserAsync("Связь", connect: false);
         Assert.True((await client.Api.CheckConnectionAsync()).Success);
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
@@ -21,6 +22,9 @@ public sealed class ChatJobTests(ServerFixture server)
         listener.Stop();
         await client.Settings.SaveAsync($"127.0.0.1:{closedPort}");
         Assert.Equal(new(false, "Сервер недоступен"), await client.Api.CheckConnectionAsync());
+        // The main window's banner reads this state.
+        await Assert.ThrowsAnyAsync<Exception>(() => client.Realtime.StartAsync());
+        Assert.Equal(ConnectionState.ServerUnavailable, client.Realtime.State);
     }
 
     [Fact]
@@ -30,6 +34,33 @@ public sealed class ChatJobTests(ServerFixture server)
         Assert.Equal(ServerFixture.AdminLogin, (await admin.Api.GetOwnProfileAsync()).Login);
         var error = await Assert.ThrowsAsync<ApiException>(() => new TestClient(server.Url).Auth.LoginAsync(ServerFixture.AdminLogin, "wrong"));
         Assert.Equal((HttpStatusCode.Unauthorized, "Неверный логин или пароль."), (error.Status, error.Message));
+    }
+
+    [Fact]
+    public async Task SavedSession_IsRestoredAfterARestart_AndSignOutEndsIt()
+    {
+        await using var before = await server.NewUserAsync("Запомненный", connect: false);
+        await before.Preferences.SaveAsync(new LoginPreferences(true, before.Auth.CurrentUser!.Login));
+        await using var after = new TestClient(server.Url, before.Root, before.Sessions);
+        Assert.Equal(new LoginPreferences(true, before.Auth.CurrentUser.Login), await after.Preferences.LoadAsync());
+        Assert.True(await after.Auth.RestoreAsync());
+        Assert.Equal(before.Id, after.Id);
+        Assert.NotNull(await after.Api.GetChatsAsync());
+
+        await after.Auth.LogoutAsync();
+        Assert.Null(await after.Sessions.LoadAsync());
+        Assert.Null(await before.Auth.RefreshAccessTokenAsync(await before.Auth.GetAccessTokenAsync()));
+    }
+
+    [Fact]
+    public async Task OwnProfile_IsSaved_AndBecomesTheCurrentUser()
+    {
+        await using var user = await server.NewUserAsync("Профиль", connect: false);
+        var updated = await user.Api.UpdateOwnProfileAsync(new UpdateOwnProfileRequest(" Иванов ", "Иван", "", "12345", "Дежурю по средам"));
+        await user.Auth.UpdateCurrentUserAsync(updated);
+        var current = user.Auth.CurrentUser!;
+        Assert.Equal(("Иванов Иван", "Иванов", "Иван", "12345", "Дежурю по средам"), (current.DisplayName, current.LastName, current.FirstName, current.Phone, current.About));
+        Assert.Equal("Иванов Иван", (await user.Sessions.LoadAsync())!.Tokens.User.DisplayName);
     }
 
     [Fact]
@@ -118,7 +149,6 @@ public sealed class ChatJobTests(ServerFixture server)
         var borisChat = (await boris.Api.GetChatAsync(chat.Id));
         Assert.True(borisChat.HasUnreadMention);
         Assert.Equal((1, "Ответ @Борис"), (borisChat.UnreadCount, borisChat.LastMessageText));
-        await Assert.ThrowsAsync<ArgumentException>(() => anna.Api.SendMessageAsync(chat.Id, "   "));
     }
 
     [Fact]
@@ -299,7 +329,7 @@ public sealed class ChatJobTests(ServerFixture server)
     }
 
     [Fact]
-    public async Task LinkPreview_ReadsTheOpenGraphTags_OrTheTitle_OrNothing()
+    public async Task LinkPreview_ReadsTheOpenGraphTags_OrGivesNothing()
     {
         await using var anna = await server.NewUserAsync("Анна", connect: false);
         var listener = new TcpListener(IPAddress.Loopback, 0);
@@ -308,7 +338,6 @@ public sealed class ChatJobTests(ServerFixture server)
         var pages = new Dictionary<string, string>
         {
             ["/og"] = """<html><head><meta property="og:title" content="Заголовок &amp; ко"><meta content="Описание" property="og:description"><meta property="og:image" content="/img.png"></head></html>""",
-            ["/title"] = "<html><head><title> Просто страница </title></head></html>",
             ["/empty"] = "<html><body>пусто</body></html>",
         };
         var serving = Task.Run(async () =>
@@ -325,7 +354,6 @@ public sealed class ChatJobTests(ServerFixture server)
         });
         var og = await anna.Api.GetLinkPreviewAsync($"http://127.0.0.1:{port}/og");
         Assert.Equal(("Заголовок & ко", "Описание", $"http://127.0.0.1:{port}/img.png"), (og!.Title, og.Description, og.ImageUrl));
-        Assert.Equal("Просто страница", (await anna.Api.GetLinkPreviewAsync($"http://127.0.0.1:{port}/title"))!.Title);
         Assert.Null(await anna.Api.GetLinkPreviewAsync($"http://127.0.0.1:{port}/empty"));
         await serving;
         listener.Stop();

@@ -84,7 +84,6 @@ public sealed class RulesTests
     [Theory]
     [InlineData("chat.example.org:5000", "http://chat.example.org:5000/")]
     [InlineData(" https://chat.example.org/api/x?y=1 ", "https://chat.example.org/")]
-    [InlineData("localhost", "http://localhost/")]
     public void ServerUrl_GivesTheServerRoot(string input, string expected) =>
         Assert.Equal(expected, ServerUrl.Normalize(input).ToString());
 

@@ -57,20 +57,25 @@ public sealed class TestClient : IAsyncDisposable
     private readonly ConcurrentQueue<object> _events = new();
     private readonly SemaphoreSlim _arrived = new(0);
 
-    public TestClient(string url)
+    /// <summary>Given the folder and session store of an earlier client, this is that client after a restart.</summary>
+    public TestClient(string url, string? root = null, ISessionStore? sessions = null)
     {
-        var root = Directory.CreateTempSubdirectory("client").FullName;
+        Root = root ?? Directory.CreateTempSubdirectory("client").FullName;
         var services = new ServiceCollection();
         services.AddMessengerInfrastructure();
         // DPAPI and the per-user folder exist only on Windows; these take the stores' place.
-        services.AddSingleton<IServerSettings>(new ServerSettings(root));
-        services.AddSingleton<ISessionStore, MemorySessionStore>();
+        services.AddSingleton<IServerSettings>(new ServerSettings(Root));
+        services.AddSingleton<ILoginPreferencesStore>(new LoginPreferencesStore(Root));
+        services.AddSingleton(sessions ?? new MemorySessionStore());
         _services = services.BuildServiceProvider();
         Settings.SaveAsync(url).GetAwaiter().GetResult();
         Realtime.EventReceived += (_, value) => { _events.Enqueue(value); _arrived.Release(); };
     }
 
+    public string Root { get; }
     public IServerSettings Settings => _services.GetRequiredService<IServerSettings>();
+    public ISessionStore Sessions => _services.GetRequiredService<ISessionStore>();
+    public ILoginPreferencesStore Preferences => _services.GetRequiredService<ILoginPreferencesStore>();
     public IMessengerApi Api => _services.GetRequiredService<IMessengerApi>();
     public IAuthService Auth => _services.GetRequiredService<IAuthService>();
     public IRealtimeService Realtime => _services.GetRequiredService<IRealtimeService>();
