@@ -115,7 +115,7 @@ public sealed class ProtectedChatHistoryStore(string? root = null) : IChatHistor
         finally
         {
             // Cleanup failures are ignored so the gate is always released.
-            try { if (File.Exists(temporary)) File.Delete(temporary); } catch (IOException) { }
+            try { if (File.Exists(temporary)) File.Delete(temporary); } catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }
             gate.Release();
         }
     }
@@ -128,7 +128,8 @@ public sealed class ProtectedChatHistoryStore(string? root = null) : IChatHistor
         var location = Location(account, chatId);
         var gate = _locks.GetOrAdd(location.Path, _ => new(1, 1));
         await gate.WaitAsync(cancellationToken).ConfigureAwait(false);
-        try { File.Delete(location.Path); } finally { gate.Release(); }
+        // A chat whose history folder was never created has nothing to remove.
+        try { if (File.Exists(location.Path)) File.Delete(location.Path); } finally { gate.Release(); }
     }
 
     private (string Path, byte[] Entropy) Location(HistoryAccount account, Guid chatId)

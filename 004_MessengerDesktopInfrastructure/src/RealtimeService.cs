@@ -193,7 +193,9 @@ public sealed class RealtimeService(IAuthService auth, IServerSettings settings)
         {
             // Returns the first value that parses as a timestamp; if none does, the result is
             // default(DateTimeOffset).
-            if (element.TryGetProperty(name, out var value) && value.TryGetDateTimeOffset(out var timestamp))
+            // A null or non-string value does not parse, so the next name is tried.
+            if (element.TryGetProperty(name, out var value) && value.ValueKind == JsonValueKind.String &&
+                value.TryGetDateTimeOffset(out var timestamp))
                 return timestamp;
         }
         return default;
@@ -215,11 +217,22 @@ public sealed class RealtimeService(IAuthService auth, IServerSettings settings)
         _reconnectCts?.Cancel();
         _reconnectCts?.Dispose();
         _reconnectCts = null;
-        if (_hub is not null)
+        // The lock waits out a StartAsync of the reconnect loop, which the cancel above ends; that
+        // start may have cleared the flag, so it is set again before the hub is stopped.
+        await _connectionLock.WaitAsync(ct);
+        try
         {
-            await _hub.StopAsync(ct);
-            await _hub.DisposeAsync();
-            _hub = null;
+            _stopping = true;
+            if (_hub is not null)
+            {
+                await _hub.StopAsync(ct);
+                await _hub.DisposeAsync();
+                _hub = null;
+            }
+        }
+        finally
+        {
+            _connectionLock.Release();
         }
         Set(ConnectionState.Disconnected);
     }

@@ -317,6 +317,8 @@ public sealed class ChatJobTests(ServerFixture server)
         var chat = await anna.Api.CreatePrivateChatAsync(boris.Id);
         await anna.Api.SendMessageAsync(chat.Id, "Старое");
         await boris.Api.ClearChatAsync(chat.Id);
+        // The client then drops its local copy, which here was never written.
+        await new ProtectedChatHistoryStore(boris.Root).RemoveAsync(new HistoryAccount(server.Url, boris.Id), chat.Id);
         Assert.Empty((await boris.Api.GetMessagesAsync(chat.Id)).Items);
         Assert.Single((await anna.Api.GetMessagesAsync(chat.Id)).Items);
         await boris.Api.CloseChatAsync(chat.Id);
