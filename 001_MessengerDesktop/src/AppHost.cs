@@ -277,7 +277,7 @@ public partial class App : System.Windows.Application
         Shutdown();
     }
 
-    protected override async void OnExit(System.Windows.ExitEventArgs e)
+    protected override void OnExit(System.Windows.ExitEventArgs e)
     {
         // Any closing raised during exit must not be turned into hiding.
         _exitRequested = true;
@@ -285,14 +285,16 @@ public partial class App : System.Windows.Application
         _trayIcon = null;
         if (_host is not null)
         {
+            // Exit waits for each step below; they run off the UI thread, so blocking it here
+            // cannot deadlock their awaits.
             try
             {
                 // The session is cleared on exit only when login is not remembered; a failure here
                 // is logged and does not stop shutdown.
-                var loginPreferences = await _host.Services.GetRequiredService<Application.ILoginPreferencesStore>().LoadAsync();
+                var loginPreferences = System.Threading.Tasks.Task.Run(() => _host.Services.GetRequiredService<Application.ILoginPreferencesStore>().LoadAsync()).GetAwaiter().GetResult();
                 if (!loginPreferences.RememberLogin)
                 {
-                    await _host.Services.GetRequiredService<Application.ISessionStore>().ClearAsync();
+                    System.Threading.Tasks.Task.Run(() => _host.Services.GetRequiredService<Application.ISessionStore>().ClearAsync()).GetAwaiter().GetResult();
                 }
             }
             catch (Exception ex)
@@ -300,15 +302,14 @@ public partial class App : System.Windows.Application
                 Log.Warning(ex, "Не удалось очистить локальную сессию");
             }
 
-            await _host.StopAsync();
+            System.Threading.Tasks.Task.Run(() => _host.StopAsync()).GetAwaiter().GetResult();
             _host.Dispose();
         }
         Log.CloseAndFlush();
         try
         {
             // ReleaseMutex throws ApplicationException when the calling thread does not own the
-            // mutex, which can happen after the awaits above resume elsewhere; that case is
-            // ignored.
+            // mutex; that case is ignored.
             _primaryInstanceMutex?.ReleaseMutex();
         }
         catch (ApplicationException)

@@ -230,11 +230,18 @@ public partial class CallWindow : Window
       var type = doc.RootElement.GetProperty("type").GetString();
       if (type == "ready")
       {
-        _webReady = true;
         // Signals that arrive before the page reports "ready" are queued and replayed here in
-        // arrival order, so the page sees them in the order the peer sent them.
+        // arrival order, so the page sees them in the order the peer sent them. The page counts
+        // as ready only once the queue is empty, so signals arriving during the replay queue up
+        // behind it.
         while (_pendingSignals.Count > 0)
           await ApplySignalAsync(_pendingSignals.Dequeue());
+        _webReady = true;
+        // Mute and camera choices made while the page loaded are handed to it now.
+        if (_muted)
+          await CallWebView.ExecuteScriptAsync("setMuted(true)");
+        if (!_cameraEnabled)
+          await CallWebView.ExecuteScriptAsync("setCamera(false)");
         // Only the caller creates the offer. If acceptance arrived before the page was ready,
         // Realtime_EventReceived skipped startOffer, so it is started here instead.
         if (_accepted && !_incoming)
@@ -470,7 +477,9 @@ public partial class CallWindow : Window
     // _ending is set first, so the Closed handler does not send a second reject or end request.
     _ending = true;
     StopTone();
-    await _realtime.RejectCallAsync(_peerId, _callId, "rejected");
+    // A failed request still closes the window.
+    try { await _realtime.RejectCallAsync(_peerId, _callId, "rejected"); }
+    catch { /* Окно и так закрывается. */ }
     Close();
   }
 
@@ -478,7 +487,9 @@ public partial class CallWindow : Window
   {
     _ending = true;
     StopTone();
-    await _realtime.EndCallAsync(_peerId, _callId);
+    // A failed request still closes the window.
+    try { await _realtime.EndCallAsync(_peerId, _callId); }
+    catch { /* Окно и так закрывается. */ }
     Close();
   }
 
@@ -490,8 +501,8 @@ public partial class CallWindow : Window
     MuteButton.Background = _muted ? Brushes.White : new SolidColorBrush(Color.FromRgb(38, 54, 64));
     MuteButton.Foreground = _muted ? Brushes.Black : Brushes.White;
     MuteButton.ToolTip = _muted ? "Включить микрофон" : "Выключить микрофон";
-    // Before the page is ready only the local flag changes. The page takes its initial state
-    // elsewhere.
+    // Before the page is ready only the local flag changes; the "ready" handler hands it to the
+    // page.
     if (_webReady)
       await CallWebView.ExecuteScriptAsync($"setMuted({(_muted ? "true" : "false")})");
     await SendMediaStateAsync();
@@ -529,9 +540,10 @@ public partial class CallWindow : Window
   private async Task TimeoutOutgoingAsync()
   {
     await Task.Delay(TimeSpan.FromSeconds(45));
-    // IsVisible is false once the window has closed, so a call that is already gone is not ended a
-    // second time.
-    if (!_accepted && IsVisible)
+    // IsVisible is false once the window has closed, and _ending is set once the call was ended
+    // otherwise (a media error keeps the window open on its panel), so a call that is already
+    // gone is not ended a second time.
+    if (!_accepted && !_ending && IsVisible)
     {
       StopTone();
       CallStatusText.Text = "Нет ответа";

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;
+using System.ComponentModel;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
@@ -30,6 +31,8 @@ public sealed class FavoritesWindow : Window
     /// </summary>
     private readonly DispatcherTimer _voiceProgressTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(35) };
     private readonly Dictionary<Guid, string> _voiceFiles = new Dictionary<Guid, string>();
+    /// <summary>Handlers the cards put on long-lived items, removed when the cards go.</summary>
+    private readonly List<(AttachmentListItem Item, PropertyChangedEventHandler Handler)> _itemHandlers = new();
     private AttachmentListItem? _playingItem;
     private Button? _playingButton;
     private Guid? _playingAttachmentId;
@@ -58,6 +61,7 @@ public sealed class FavoritesWindow : Window
         Closed += (_, _) =>
         {
             _viewModel.FavoriteMessages.CollectionChanged -= FavoriteMessages_CollectionChanged;
+            RemoveItemHandlers();
             ResetVoicePlayback();
             _voicePlayer.Close();
             foreach (var file in _voiceFiles.Values)
@@ -115,6 +119,7 @@ public sealed class FavoritesWindow : Window
         // Rebuilding throws away every card and its play button. Playback is reset first so no
         // state points at removed controls.
         ResetVoicePlayback();
+        RemoveItemHandlers();
         _itemsPanel.Children.Clear();
         if (_viewModel.FavoriteMessages.Count == 0)
         {
@@ -240,9 +245,9 @@ public sealed class FavoritesWindow : Window
             Tag = item
         };
         waveform.SeekRequested += (_, _) => SeekVoice(item, waveform.Position);
-        // These handlers stay attached to the item for its lifetime. A rebuild adds new ones while
-        // the old controls still receive updates.
-        item.PropertyChanged += (_, args) =>
+        // These handlers are removed when the cards are rebuilt or the window closes, so old
+        // controls stop receiving updates.
+        AddItemHandler(item, (_, args) =>
         {
             if (args.PropertyName is nameof(AttachmentListItem.AudioPosition) or nameof(AttachmentListItem.AudioDurationSeconds) or nameof(AttachmentListItem.WaveformSamples))
             {
@@ -250,19 +255,19 @@ public sealed class FavoritesWindow : Window
                 waveform.Duration = item.AudioDurationSeconds;
                 waveform.Samples = item.WaveformSamples;
             }
-        };
+        });
         right.Children.Add(waveform);
         var times = new Grid { Margin = new Thickness(0, 1, 0, 0) };
         var elapsed = new TextBlock { Foreground = Subtle, FontSize = 10 };
         var duration = new TextBlock { Foreground = Subtle, FontSize = 10, HorizontalAlignment = HorizontalAlignment.Right };
-        item.PropertyChanged += (_, args) =>
+        AddItemHandler(item, (_, args) =>
         {
             if (args.PropertyName is nameof(AttachmentListItem.AudioPosition) or nameof(AttachmentListItem.AudioDurationSeconds))
             {
                 elapsed.Text = item.AudioPositionText;
                 duration.Text = item.AudioDurationText;
             }
-        };
+        });
         // The text is filled in once here because the handler above fires only on later changes.
         elapsed.Text = item.AudioPositionText;
         duration.Text = item.AudioDurationText;
@@ -273,6 +278,21 @@ public sealed class FavoritesWindow : Window
         Grid.SetColumn(right, 1);
         grid.Children.Add(right);
         return grid;
+    }
+
+    private void AddItemHandler(AttachmentListItem item, PropertyChangedEventHandler handler)
+    {
+        item.PropertyChanged += handler;
+        _itemHandlers.Add((item, handler));
+    }
+
+    private void RemoveItemHandlers()
+    {
+        foreach (var (item, handler) in _itemHandlers)
+        {
+            item.PropertyChanged -= handler;
+        }
+        _itemHandlers.Clear();
     }
 
     private static UIElement BuildAttachmentSummary(AttachmentListItem item)
@@ -316,6 +336,8 @@ public sealed class FavoritesWindow : Window
             }
             return;
         }
+        // The button waits out its download, so a second click cannot start another one.
+        playButton.IsEnabled = false;
         try
         {
             // Only one voice note plays at a time. Starting another one stops the current note and
@@ -346,9 +368,14 @@ public sealed class FavoritesWindow : Window
             playButton.Content = "❚❚";
             _voiceProgressTimer.Start();
         }
-        catch
+        catch (Exception ex)
         {
             ResetVoicePlayback();
+            WhatsAppDialog.Warn(this, "Избранные сообщения", "Не удалось воспроизвести запись: " + ex.Message);
+        }
+        finally
+        {
+            playButton.IsEnabled = true;
         }
     }
 

@@ -280,6 +280,9 @@ public partial class MainWindow
             return;
         }
 
+        // Marked handled before the awaits, while the click is still routing, so it does not
+        // bubble to parent handlers.
+        e.Handled = true;
         // Loads older pages until the replied-to message is in Messages. While a load is already
         // running it waits 40 ms and does not start another. It stops when there is no more
         // history, or after 100 passes (at most about 4 s of waiting), so the handler cannot spin
@@ -337,7 +340,6 @@ public partial class MainWindow
         original.IsReplyTargetHighlighted = true;
         await Task.Delay(1800);
         original.IsReplyTargetHighlighted = false;
-        e.Handled = true;
     }
 
     private readonly List<(Guid Id, double Offset)> _batchAnchors = [];

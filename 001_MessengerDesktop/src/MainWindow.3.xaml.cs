@@ -299,6 +299,8 @@ public partial class MainWindow : Window
         var chatId = vm.SelectedChat?.Id;
         Dispatcher.BeginInvoke(() =>
         {
+            // The burst ends here, so the next message queues a scroll of its own.
+            _messageFollowQueued = false;
             if (generation != _messageViewportGeneration || vm.SelectedChat?.Id != chatId ||
                 vm.MessageLoadMode == ChatMessageLoadMode.LatestWindow)
             {

@@ -534,9 +534,13 @@ public partial class MainWindow
                 e.Handled = true;
                 return;
             }
-            if (await TryPasteAttachmentAsync())
+            // Handled must be set while the key is still routing, before the await. Every false
+            // answer comes before the paste's first await, so one still running will be true.
+            var pasting = TryPasteAttachmentAsync();
+            if (!pasting.IsCompleted || pasting.Result)
             {
                 e.Handled = true;
+                await pasting;
                 return;
             }
         }

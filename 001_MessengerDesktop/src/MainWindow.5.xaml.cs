@@ -413,8 +413,10 @@ public partial class MainWindow : Window
                 return;
             }
 
-            if (_voicePlayer.Source is null)
+            // The shared player may still hold a chat voice message; the recording takes its place.
+            if (_voicePlayer.Source is null || _playingAttachmentId is not null)
             {
+                ResetVoicePlayback();
                 _voicePlayer.Open(new Uri(_recordingPath));
                 _voicePlayer.Play();
                 _voiceProgressTimer.Start();
@@ -741,7 +743,7 @@ public partial class MainWindow : Window
 
         _voiceWriter?.Dispose();
         _voiceWriter = null;
-        _voicePlayer.Close();
+        ResetVoicePlayback();
         if (deleteFile && _recordingPath is not null)
         {
             TryDelete(_recordingPath);
@@ -786,6 +788,10 @@ public partial class MainWindow : Window
         if (SendVoiceButton is not null)
         {
             SendVoiceButton.IsEnabled = true;
+        }
+        if (PauseVoiceButton is not null)
+        {
+            PauseVoiceButton.IsEnabled = true;
         }
     }
 

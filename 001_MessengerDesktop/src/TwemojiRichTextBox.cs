@@ -59,16 +59,21 @@ public sealed class TwemojiRichTextBox : RichTextBox
         // Characters without an asset file are not inserted, so every image in the document maps
         // back to a known emoji.
         if (!File.Exists(TwemojiAssets.PathFor(emoji))) return;
-        // Clears any selected text first, so the emoji replaces the selection instead of landing
-        // beside it.
-        Selection.Text = "";
-        var image = new InlineUIContainer(TwemojiAssets.CreateImage(emoji, FontSize * 1.55), CaretPosition)
+        // One change block: TextChanged, which may rebuild the document, is raised only once the
+        // caret is past the image.
+        using (DeclareChangeBlock())
         {
-            BaselineAlignment = BaselineAlignment.Center
-        };
-        // Moves the caret past the image so typing continues after the emoji rather than before
-        // it.
-        CaretPosition = image.ElementEnd;
+            // Clears any selected text first, so the emoji replaces the selection instead of
+            // landing beside it.
+            Selection.Text = "";
+            var image = new InlineUIContainer(TwemojiAssets.CreateImage(emoji, FontSize * 1.55), CaretPosition)
+            {
+                BaselineAlignment = BaselineAlignment.Center
+            };
+            // Moves the caret past the image so typing continues after the emoji rather than
+            // before it.
+            CaretPosition = image.ElementEnd;
+        }
         SynchronizePlainText();
         Focus();
     }
@@ -141,11 +146,61 @@ public sealed class TwemojiRichTextBox : RichTextBox
             _synchronizing = false;
         }
 
-        // Rebuilds only when the text holds "@name". The rebuild puts the caret at the end, so
-        // typing elsewhere with no mention keeps its caret position.
+        // Rebuilds only when the text holds "@name". The rebuild puts the caret at the end, so it
+        // is then moved back to the same place in the text.
         if ((MentionNames ?? []).Any(name => value.Contains("@" + name, StringComparison.OrdinalIgnoreCase)))
+        {
+            var remaining = PlainTextOffset(CaretPosition);
             Rebuild(value);
+            var paragraphs = 0;
+            for (var pointer = Document.ContentStart; pointer is not null; pointer = pointer.GetNextContextPosition(LogicalDirection.Forward))
+            {
+                var length = PlainTextLength(pointer, ref paragraphs);
+                if (remaining == 0 || pointer.GetPointerContext(LogicalDirection.Forward) == TextPointerContext.Text && remaining <= length)
+                {
+                    CaretPosition = pointer.GetPositionAtOffset(remaining)!.GetInsertionPosition(LogicalDirection.Forward);
+                    break;
+                }
+                remaining -= length;
+            }
+        }
     }
+
+    /// <summary>
+    /// Counts the PlainText characters before the position, the way ReadPlainText reads them.
+    /// </summary>
+    private int PlainTextOffset(TextPointer position)
+    {
+        var count = 0;
+        var paragraphs = 0;
+        for (var pointer = Document.ContentStart; pointer is not null && pointer.CompareTo(position) < 0;
+             pointer = pointer.GetNextContextPosition(LogicalDirection.Forward))
+        {
+            // A text run may hold the position, so only its part before the position counts.
+            count += pointer.GetPointerContext(LogicalDirection.Forward) == TextPointerContext.Text
+                ? Math.Min(pointer.GetTextRunLength(LogicalDirection.Forward), pointer.GetOffsetToPosition(position))
+                : PlainTextLength(pointer, ref paragraphs);
+        }
+        return count;
+    }
+
+    /// <summary>
+    /// The PlainText characters of what follows the pointer: a text run, a line break, an emoji
+    /// image, or the '\n' that joins a paragraph to the one before it.
+    /// </summary>
+    private static int PlainTextLength(TextPointer pointer, ref int paragraphs) =>
+        pointer.GetPointerContext(LogicalDirection.Forward) switch
+        {
+            TextPointerContext.Text => pointer.GetTextRunLength(LogicalDirection.Forward),
+            TextPointerContext.ElementStart => pointer.GetAdjacentElement(LogicalDirection.Forward) switch
+            {
+                LineBreak => 1,
+                Paragraph => paragraphs++ > 0 ? 1 : 0,
+                InlineUIContainer { Child: Image { Tag: string emoji } } => emoji.Length,
+                _ => 0
+            },
+            _ => 0
+        };
 
     /// <summary>
     /// Paragraphs are joined with '\n', the same separator LineBreak produces, so Enter and
@@ -228,10 +283,11 @@ public sealed class TwemojiRichTextBox : RichTextBox
         while (enumerator.MoveNext())
         {
             var element = enumerator.GetTextElement();
-            // Stray '\r' characters are dropped, so a CRLF gives one line break.
+            // Stray '\r' characters are dropped; a CRLF is one text element and gives one line
+            // break.
             if (element == "\r")
                 continue;
-            if (element == "\n")
+            if (element is "\n" or "\r\n")
             {
                 paragraph.Inlines.Add(new LineBreak());
                 continue;

@@ -62,9 +62,9 @@ public partial class MainViewModel : ObservableObject
         if (chat is null)
             return;
 
-        // Only one clear timer per remote user is kept; a newer typing event cancels and disposes
-        // the previous one so its delayed clear cannot wipe the fresh indicator.
-        if (_remoteTypingTimeouts.Remove(typing.UserId, out var previous))
+        // Only one clear timer per remote user and chat is kept; a newer typing event cancels and
+        // disposes the previous one so its delayed clear cannot wipe the fresh indicator.
+        if (_remoteTypingTimeouts.Remove((typing.ChatId, typing.UserId), out var previous))
         {
             previous.Cancel();
             previous.Dispose();
@@ -90,7 +90,7 @@ public partial class MainViewModel : ObservableObject
         var cancellation = new CancellationTokenSource();
         // The source is stored before the delayed clear starts, so a following event for the same
         // user can find and cancel it.
-        _remoteTypingTimeouts[typing.UserId] = cancellation;
+        _remoteTypingTimeouts[(typing.ChatId, typing.UserId)] = cancellation;
         _ = ClearRemoteTypingAfterDelayAsync(chat, typing.UserId, cancellation.Token);
     }
 
@@ -105,7 +105,7 @@ public partial class MainViewModel : ObservableObject
             chat.TypingText = "";
             // Reached only when the delay was not cancelled, so the entry removed here is still
             // this timer's own source.
-            _remoteTypingTimeouts.Remove(userId);
+            _remoteTypingTimeouts.Remove((chat.Id, userId));
         }
         catch (OperationCanceledException)
         {

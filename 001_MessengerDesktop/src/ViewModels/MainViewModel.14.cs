@@ -72,12 +72,14 @@ public partial class MainViewModel : ObservableObject
                 // Чат мог уже существовать на сервере: перечитываем список чатов
                 // и ищем в нём приватный чат с этим пользователем.
                 var rawChats = await _api.GetChatsAsync(CancellationToken.None);
-                // Group chats are always kept; other chats the user hid while empty stay hidden.
-                // Sorting newest first puts chats with no last message (MinValue) at the end.
+                // Group chats are always kept; other chats the user hid while empty stay hidden,
+                // except the one with this user, which is being reopened. Sorting newest first puts
+                // chats with no last message (MinValue) at the end.
                 var refreshed = rawChats
                     .Where(x =>
                         string.Equals(x.Type, "Group", StringComparison.OrdinalIgnoreCase) ||
-                        !_hiddenEmptyChatIds.Contains(x.Id))
+                        !_hiddenEmptyChatIds.Contains(x.Id) ||
+                        x.Participants?.Any(p => p.Id == user.Id) == true)
                     .Select(ToChatItem)
                     .OrderByDescending(x => x.LastMessageAt ?? DateTimeOffset.MinValue)
                     .ToList();
@@ -93,6 +95,7 @@ public partial class MainViewModel : ObservableObject
                 // the outer handler and only logged, so nothing is selected.
                 if (selected is null)
                     throw;
+                _hiddenEmptyChatIds.Remove(selected.Id);
             }
 
             // Выбираем чат

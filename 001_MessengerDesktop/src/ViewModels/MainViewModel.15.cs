@@ -198,12 +198,16 @@ public partial class MainViewModel : ObservableObject
         _typingDebounce?.Cancel();
         var text = MessageText;
         var replyTo = ReplyingTo?.Id;
+        // The chat and its mentions are taken before awaiting because the selection may change
+        // during the send.
+        var chat = SelectedChat;
+        var mentions = MentionedUserIds(text);
         try
         {
             if (PersonalReply is { } reply)
             {
                 var forwarded = await _api.ForwardMessageAsync(
-                    reply.SourceMessageId, new[] { SelectedChat.Id });
+                    reply.SourceMessageId, new[] { chat.Id });
                 // A personal reply first forwards the source message into this chat. The reply
                 // then points at that forwarded copy, not at the original.
                 replyTo = (forwarded.FirstOrDefault()
@@ -214,8 +218,8 @@ public partial class MainViewModel : ObservableObject
             else if (!string.IsNullOrWhiteSpace(text))
             {
                 var sent = await _api.SendMessageAsync(
-                    SelectedChat.Id, text, replyTo, MentionedUserIds(text));
-                _draftChatIds.Remove(SelectedChat.Id);
+                    chat.Id, text, replyTo, mentions);
+                _draftChatIds.Remove(chat.Id);
                 Upsert(sent, true);
                 UpdateChatPreview(sent);
             }

@@ -106,11 +106,11 @@ public partial class MainViewModel : ObservableObject
                 {
                     var selected = SelectedChat?.Id == chatId;
                     // If replay reports a bootstrap, the journal has already rebuilt the cache, so
-                    // only the visible page is reconciled and the disk snapshot is not seeded over
-                    // it.
+                    // only the visible page is reconciled, from that cache, and the disk snapshot
+                    // is not seeded over it.
                     if (ReplayHistoryJournal(chatId, local.Messages).Contains(ReplayResult.Bootstrap))
                     {
-                        ReconcileVisibleHistory(chatId, local.Messages, local.HasMore);
+                        ReconcileVisibleHistory(chatId);
                         return;
                     }
 
@@ -200,6 +200,8 @@ public partial class MainViewModel : ObservableObject
         }
 
         UpdateMessageBatch(chatId, () => Messages.ReplaceAll(desired.Select(ToMessageItem)));
+        _hasMoreMessages = more;
+        OnPropertyChanged(nameof(HasMoreMessages));
     }
 
     private void UpdateMessageBatch(Guid chatId, Action update, bool forceFollow = false)
@@ -447,7 +449,7 @@ public partial class MainViewModel : ObservableObject
         _linkPreviewCache = new Dictionary<string, LinkPreviewDto>(StringComparer.OrdinalIgnoreCase);
         _avatarLoads = new HashSet<Guid>();
         _statusCacheLock = new SemaphoreSlim(1, 1);
-        _remoteTypingTimeouts = new Dictionary<Guid, CancellationTokenSource>();
+        _remoteTypingTimeouts = new Dictionary<(Guid ChatId, Guid UserId), CancellationTokenSource>();
     }
 
     public ObservableCollection<ChatListItem> Chats { get; }

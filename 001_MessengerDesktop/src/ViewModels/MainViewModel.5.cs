@@ -539,7 +539,7 @@ public partial class MainViewModel : ObservableObject
                 ? visibleCached.Min(m => m.Message.CreatedAt)
                 : DateTimeOffset.MaxValue;
             var cached = visibleCached is not null && visibleCached.Length > 0
-                ? cache.Items.Where(m => m.CreatedAt > firstRetained).ToArray()
+                ? cache.Items.Where(m => m.CreatedAt >= firstRetained).ToArray()
                 : [.. cache.Items.TakeLast(30)];
             // This fallback makes sure a chat with cached messages never opens empty, even when
             // the retained window yields nothing.

@@ -46,6 +46,9 @@ public partial class MainViewModel
         // removes only what was actually sent.
         var files = PendingFiles.ToList();
         if (files.Count == 0) return;
+        // The chat is captured before awaiting because the selection may change during the
+        // upload.
+        var target = SelectedChat;
         IsUploading = true;
         try
         {
@@ -60,11 +63,11 @@ public partial class MainViewModel
             // A single file shows its name; several show a count, for example "3 файлов".
             UploadFileName = files.Count == 1 ? files[0].FileName : $"{files.Count} файлов";
             UploadProgress = 0;
-            await _api.UploadManyAsync(SelectedChat.Id, files.Select(x => x.Path).ToList(), caption, replyToMessageId, ct);
+            await _api.UploadManyAsync(target.Id, files.Select(x => x.Path).ToList(), caption, replyToMessageId, ct);
             UploadProgress = 1;
-            _draftChatIds.Remove(SelectedChat.Id);
+            _draftChatIds.Remove(target.Id);
             foreach (var file in files) { PendingFiles.Remove(file); DeleteTemporary(file); }
-            if (SelectedChat is { } chat) await SynchronizeHistoryAsync(chat.Id);
+            if (SelectedChat?.Id == target.Id) await SynchronizeHistoryAsync(target.Id);
             await LoadChatsAsync();
             Status = files.Count == 1 ? "Файл отправлен" : $"Отправлено файлов: {files.Count}";
         }

@@ -314,12 +314,12 @@ public partial class MainViewModel : ObservableObject
 
     private static bool IsImageAttachment(string? fileName, string? contentType) =>
         contentType?.StartsWith("image/", StringComparison.OrdinalIgnoreCase) == true
-        || Path.GetExtension(fileName ?? "") is ".jpg" or ".png" or ".gif" or ".bmp"
+        || Path.GetExtension(fileName ?? "").ToLowerInvariant() is ".jpg" or ".png" or ".gif" or ".bmp"
             or ".jpeg" or ".webp" or ".heic";
 
     private static bool IsAudioAttachment(string? fileName, string? contentType) =>
         contentType?.StartsWith("audio/", StringComparison.OrdinalIgnoreCase) == true
-        || Path.GetExtension(fileName ?? "") is ".mp3" or ".wav" or ".m4a" or ".aac" or ".ogg" or ".webm";
+        || Path.GetExtension(fileName ?? "").ToLowerInvariant() is ".mp3" or ".wav" or ".m4a" or ".aac" or ".ogg" or ".webm";
 
     private static string BuildSidebarPreview(string? text, string? messageType, string? fileName,
         string? contentType, bool isImage, bool isAudio, out string glyph)
@@ -370,8 +370,9 @@ public partial class MainViewModel : ObservableObject
                 if (!_groupReadWatermarks.TryGetValue(receipt.ChatId, out var readers))
                     _groupReadWatermarks[receipt.ChatId] = readers = [];
                 // Each reader keeps only their latest read time; a newer event overwrites the
-                // older one.
-                readers[receipt.UserId] = receipt.At;
+                // older one, and an older event leaves it.
+                if (!readers.TryGetValue(receipt.UserId, out var latest) || receipt.At > latest)
+                    readers[receipt.UserId] = receipt.At;
                 foreach (var known in KnownOwnMessages(receipt.ChatId)
                     .Where(x => x.CreatedAt <= receipt.At))
                     ApplyGroupReceiptIfComplete(chat, known.Id, known.CreatedAt);

@@ -337,10 +337,10 @@ public partial class MainViewModel : ObservableObject
 
         if (chat.LastMessageId is not null)
         {
-            // A message also counts as own when the sender name equals the current user's display
-            // name, even if the sender id differs.
+            // A message without a sender id also counts as own when the sender name equals the
+            // current user's display name.
             var own = chat.LastMessageSenderId == _auth.CurrentUser?.Id
-                || string.Equals(chat.LastMessageSenderName, _auth.CurrentUser?.DisplayName, StringComparison.Ordinal);
+                || chat.LastMessageSenderId is null && string.Equals(chat.LastMessageSenderName, _auth.CurrentUser?.DisplayName, StringComparison.Ordinal);
             var mediaText = BuildSidebarPreview(chat.LastMessageText, chat.LastMessageType, chat.LastMessageAttachmentName,
                 chat.LastMessageAttachmentMimeType, IsImageAttachment(chat.LastMessageAttachmentName, chat.LastMessageAttachmentMimeType),
                 IsAudioAttachment(chat.LastMessageAttachmentName, chat.LastMessageAttachmentMimeType), out var mediaGlyph);
@@ -485,6 +485,11 @@ public partial class MainViewModel : ObservableObject
             foreach (var call in Calls.Where(x => x.OtherUserId == userId))
             {
                 call.Avatar = image;
+            }
+
+            foreach (var candidate in MentionCandidates.Where(x => x.Id == userId))
+            {
+                candidate.Avatar = image;
             }
         }
         catch

@@ -185,7 +185,7 @@ public partial class MainViewModel : ObservableObject
     /// One timeout per remote user: each new typing event should replace that user's previous
     /// timer, so the indicator clears only after the latest event goes quiet.
     /// </summary>
-    private readonly Dictionary<Guid, CancellationTokenSource> _remoteTypingTimeouts = new();
+    private readonly Dictionary<(Guid ChatId, Guid UserId), CancellationTokenSource> _remoteTypingTimeouts = new();
     private Guid? _typingChatId;
     private Guid? _voiceRecordingChatId;
     private CancellationTokenSource? _voiceRecordingPulse;
