@@ -1,11 +1,8 @@
-using System;
-using System.Text.Json;
-
 namespace Messenger.Desktop.Contracts;
 
 /// <summary>
-/// Everything a client needs to join one call; ExpiresAt bounds how long Token is usable, so a
-/// client must request a new join before then.
+/// Everything a client needs to join one conference; ExpiresAt bounds how long Token is usable,
+/// so a client must request a new join before then.
 /// </summary>
 public sealed record VideoConferenceJoinDto(
     string Url,
@@ -21,7 +18,7 @@ public sealed record ConferenceModerationEvent(
     string Action);
 
 /// <summary>
-/// Count reports how many people are currently in the call for ChatId.
+/// Count reports how many people are currently in the conference of ChatId.
 /// </summary>
 public sealed record ConferencePresenceEvent(Guid ChatId, int Count);
 

@@ -1,5 +1,3 @@
-using System.Text.Json.Serialization;
-
 namespace Messenger.Desktop.Contracts;
 
 public sealed record UpdateGroupSettingsRequest(

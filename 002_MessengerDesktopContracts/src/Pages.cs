@@ -27,5 +27,5 @@ public sealed record ChatSyncPage(
     bool HasMore,
     bool HasOlder,
     IReadOnlyList<MessageDto> Messages,
-    IReadOnlyList<System.Guid> DeletedIds,
-    System.DateTimeOffset? ClearedAt = null);
+    IReadOnlyList<Guid> DeletedIds,
+    DateTimeOffset? ClearedAt = null);
