@@ -19,7 +19,7 @@ public static class InputValidation
     /// Matched against FileInfo.Extension, so only the last suffix counts: "report.pdf.exe" is
     /// blocked, "script.exe.txt" is not.
     /// </summary>
-    private static readonly HashSet<string> Blocked = new(StringComparer.OrdinalIgnoreCase) { ".exe", ".com", ".bat", ".cmd", ".ps1", ".vbs", ".vbe", ".js", ".jse", ".scr", ".msi", ".msp", ".cpl", ".reg", ".lnk" };
+    private static readonly HashSet<string> BlockedExtensions = new(StringComparer.OrdinalIgnoreCase) { ".exe", ".com", ".bat", ".cmd", ".ps1", ".vbs", ".vbe", ".js", ".jse", ".scr", ".msi", ".msp", ".cpl", ".reg", ".lnk" };
     private static readonly HashSet<string> ArchiveExtensions = new(StringComparer.OrdinalIgnoreCase) { ".zip", ".rar", ".7z" };
     public static string ValidateMessage(string text) {
         // Null and whitespace-only input both become empty and are rejected; surrounding
@@ -39,7 +39,7 @@ public static class InputValidation
         var info = new FileInfo(path);
         if (!info.Exists) throw new FileNotFoundException("Файл не найден.", path);
         if (info.Length > MaxFileSize) throw new ArgumentException("Размер файла превышает 100 МБ.");
-        if (Blocked.Contains(info.Extension)) throw new ArgumentException("Файлы этого типа запрещены.");
+        if (BlockedExtensions.Contains(info.Extension)) throw new ArgumentException("Файлы этого типа запрещены.");
         if (ArchiveExtensions.Contains(info.Extension)) ValidateArchiveWithoutPassword(path);
     }
     private static void ValidateArchiveWithoutPassword(string path)

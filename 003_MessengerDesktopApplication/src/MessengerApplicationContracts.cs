@@ -25,9 +25,8 @@ public static class ReleaseVersion
         var core = leftParts.Version.CompareTo(rightParts.Version);
         if (core != 0)
             return core;
-        // Нет pre-release суффикса: стабильная
-        // версия всегда выше любого тестового
-        // варианта с тем же core-номером.
+        // Without a pre-release suffix the version is stable, and a stable version ranks above
+        // every pre-release of the same core number.
         if (leftParts.Pre.Length == 0)
             return rightParts.Pre.Length == 0 ? 0 : 1;
         if (rightParts.Pre.Length == 0)
@@ -164,10 +163,10 @@ public sealed class BoundedMessageStatusCache
     public IReadOnlyDictionary<Guid, int> Snapshot() => new Dictionary<Guid, int>(_items);
 }
 
-/// Сколько квитанций от реальных участников
-/// необходимо, чтобы считать групповое
-/// сообщение доставленным везде. Отправитель
-/// исключается.
+/// <summary>
+/// How many receipts from the other members make a group message count as delivered to all; the
+/// sender is not counted.
+/// </summary>
 public static class GroupDeliveryStatus
 {
     /// <summary>
@@ -181,6 +180,7 @@ public static class GroupDeliveryStatus
         receiptCount >= RequiredReceipts(participantCount);
 }
 
-/// Сохранённые учётные данные именно для формы
-/// входа. Пароль не входит в этот объект.
+/// <summary>
+/// What the login form remembers; the password is never part of it.
+/// </summary>
 public sealed record LoginPreferences(bool RememberLogin, string Login);
