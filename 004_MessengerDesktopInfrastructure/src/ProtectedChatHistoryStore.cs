@@ -103,7 +103,7 @@ public sealed class ProtectedChatHistoryStore(string? root = null) : IChatHistor
             {
                 throw new IOException("Local history snapshot exceeds its size limit.");
             }
-            System.IO.Directory.CreateDirectory(Path.GetDirectoryName(location.Path)!);
+            Directory.CreateDirectory(Path.GetDirectoryName(location.Path)!);
             await File.WriteAllBytesAsync(temporary, bytes, cancellationToken).ConfigureAwait(false);
             // Cancellation after the write still leaves the previous file in place; only the move
             // replaces it.
@@ -140,7 +140,7 @@ public sealed class ProtectedChatHistoryStore(string? root = null) : IChatHistor
             .GetLeftPart(UriPartial.Authority).TrimEnd('/').ToLowerInvariant();
         // The hash covers the lower-cased server authority and the user id, so the folder name is
         // a fixed 64 hex characters and reveals neither.
-        var partition = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(Encoding.UTF8.GetBytes($"{server}\n{account.UserId:N}")));
+        var partition = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes($"{server}\n{account.UserId:N}")));
         // The entropy binds each blob to its partition and chat, so a file copied to another
         // chat's path fails to unprotect instead of loading as that chat.
         return (Path.Combine(_root, partition, $"{chatId:N}.dat"),

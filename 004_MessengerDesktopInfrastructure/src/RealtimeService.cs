@@ -48,14 +48,14 @@ public sealed class RealtimeService(IAuthService auth, IServerSettings settings)
                 Register("CallEnded"); Register("CallSignal"); Register("CallHistoryChanged");
                 Register("ConferenceModeration");
                 Register("ConferencePresenceChanged"); Register("ConferenceAvailable");
-                _hub.Reconnecting += _ => { Set(ConnectionState.Reconnecting); return Task.CompletedTask; };
-                _hub.Reconnected += _ => { Set(ConnectionState.Connected); return Task.CompletedTask; };
+                _hub.Reconnecting += _ => { SetState(ConnectionState.Reconnecting); return Task.CompletedTask; };
+                _hub.Reconnected += _ => { SetState(ConnectionState.Connected); return Task.CompletedTask; };
                 _hub.Closed += _ =>
                 {
                     // A Closed event caused by StopAsync must not start a reconnect loop.
                     if (!_stopping)
                     {
-                        Set(ConnectionState.ConnectionLost);
+                        SetState(ConnectionState.ConnectionLost);
                         BeginBackgroundReconnect();
                     }
                     return Task.CompletedTask;
@@ -64,15 +64,15 @@ public sealed class RealtimeService(IAuthService auth, IServerSettings settings)
             // A hub that is already connecting, connected or reconnecting is left alone, which
             // makes repeated StartAsync calls harmless.
             if (_hub.State != HubConnectionState.Disconnected) return;
-            Set(ConnectionState.Connecting);
+            SetState(ConnectionState.Connecting);
             try
             {
                 await _hub.StartAsync(ct);
-                Set(ConnectionState.Connected);
+                SetState(ConnectionState.Connected);
             }
             catch
             {
-                Set(ConnectionState.ServerUnavailable);
+                SetState(ConnectionState.ServerUnavailable);
                 // The failure is rethrown so that the background loop counts it and waits longer
                 // before its next attempt.
                 throw;
@@ -115,7 +115,7 @@ public sealed class RealtimeService(IAuthService auth, IServerSettings settings)
             }
             catch
             {
-                Set(ConnectionState.ServerUnavailable);
+                SetState(ConnectionState.ServerUnavailable);
             }
             attempt++;
         }
@@ -234,7 +234,7 @@ public sealed class RealtimeService(IAuthService auth, IServerSettings settings)
         {
             _connectionLock.Release();
         }
-        Set(ConnectionState.Disconnected);
+        SetState(ConnectionState.Disconnected);
     }
     /// <summary>
     /// While not connected, these sends complete without doing anything and raise no error, so a
@@ -290,7 +290,7 @@ public sealed class RealtimeService(IAuthService auth, IServerSettings settings)
     /// StateChanged is raised on whatever thread made the change, including hub callbacks and the
     /// reconnect loop.
     /// </summary>
-    private void Set(ConnectionState value) { State = value; StateChanged?.Invoke(this, value); }
+    private void SetState(ConnectionState value) { State = value; StateChanged?.Invoke(this, value); }
 
     public async ValueTask DisposeAsync()
     {
