@@ -6,7 +6,7 @@ namespace Messenger.Desktop;
 
 public sealed class AttachmentGlyphConverter : IValueConverter
 {
-    public object Convert(object value, System.Type t, object p, CultureInfo c)
+    public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
     {
         // Branch order matters: the IsImage and IsAudio flags win over ContentType, and the file
         // name is checked only for spreadsheets.
@@ -16,20 +16,20 @@ public sealed class AttachmentGlyphConverter : IValueConverter
         // instead of throwing.
         var type = attachment.ContentType ?? "";
         var name = attachment.FileName ?? "";
-        if (attachment.IsImage || type.StartsWith("image/", System.StringComparison.OrdinalIgnoreCase))
+        if (attachment.IsImage || type.StartsWith("image/", StringComparison.OrdinalIgnoreCase))
             return "\uE91B";
-        if (attachment.IsAudio || type.StartsWith("audio/", System.StringComparison.OrdinalIgnoreCase))
+        if (attachment.IsAudio || type.StartsWith("audio/", StringComparison.OrdinalIgnoreCase))
             return "\uE720";
-        if (type.StartsWith("video/", System.StringComparison.OrdinalIgnoreCase))
+        if (type.StartsWith("video/", StringComparison.OrdinalIgnoreCase))
             return "\uE714";
-        if (type.Contains("spreadsheet", System.StringComparison.OrdinalIgnoreCase) ||
-            name.EndsWith(".xls", System.StringComparison.OrdinalIgnoreCase) ||
-            name.EndsWith(".xlsx", System.StringComparison.OrdinalIgnoreCase) ||
-            name.EndsWith(".csv", System.StringComparison.OrdinalIgnoreCase))
+        if (type.Contains("spreadsheet", StringComparison.OrdinalIgnoreCase) ||
+            name.EndsWith(".xls", StringComparison.OrdinalIgnoreCase) ||
+            name.EndsWith(".xlsx", StringComparison.OrdinalIgnoreCase) ||
+            name.EndsWith(".csv", StringComparison.OrdinalIgnoreCase))
             return "\uEDE5";
         return "\uE8A5";
     }
 
-    public object ConvertBack(object value, System.Type t, object p, CultureInfo c) =>
+    public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture) =>
         throw new System.NotSupportedException();
 }

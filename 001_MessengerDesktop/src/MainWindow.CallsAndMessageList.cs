@@ -307,7 +307,7 @@ public partial class MainWindow : Window
                 return;
             }
 
-            ResolvedGroupSenders(vm);
+            ResolveGroupSenders(vm);
             _resolvedGroupSenderKey = null;
             _messageScroller.ScrollToEnd();
             // Second pass at Loaded priority, after containers for the new items have been

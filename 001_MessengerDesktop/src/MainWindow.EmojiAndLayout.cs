@@ -157,7 +157,7 @@ public partial class MainWindow
     /// messages that arrive while the view follows the tail get that label too. The key (chat,
     /// count and last message) skips the pass while nothing changed.
     /// </summary>
-    private void ResolvedGroupSenders(MainViewModel vm)
+    private void ResolveGroupSenders(MainViewModel vm)
     {
         if (vm.SelectedChat is not { IsGroup: true } chat || vm.Messages.Count == 0) return;
         var key = $"{chat.Id}:{vm.Messages.Count}:{vm.Messages[^1].Id}";

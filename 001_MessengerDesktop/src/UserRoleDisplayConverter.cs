@@ -8,7 +8,7 @@ public sealed class UserRoleDisplayConverter : IValueConverter
     /// <summary>
     /// Any role other than the two listed, including null, shows as the ordinary user label.
     /// </summary>
-    public object Convert(object value, System.Type targetType, object parameter, CultureInfo culture) =>
+    public object Convert(object value, Type targetType, object parameter, CultureInfo culture) =>
         value?.ToString() switch
         {
             "Administrator" => "Администратор",
@@ -19,7 +19,7 @@ public sealed class UserRoleDisplayConverter : IValueConverter
     /// <summary>
     /// Inverse of Convert; unknown text maps back to "User".
     /// </summary>
-    public object ConvertBack(object value, System.Type targetType, object parameter, CultureInfo culture) =>
+    public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture) =>
         value?.ToString() switch
         {
             "Администратор" => "Administrator",

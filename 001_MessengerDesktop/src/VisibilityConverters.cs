@@ -10,13 +10,13 @@ namespace Messenger.Desktop;
 /// </summary>
 public sealed class BooleanToVisibilityConverter : IValueConverter
 {
-    public object Convert(object value, Type t, object p, CultureInfo c) =>
+    public object Convert(object value, Type targetType, object parameter, CultureInfo culture) =>
         value is bool b && b ? Visibility.Visible : Visibility.Collapsed;
 
     /// <summary>
     /// Only Visible maps back to true; Hidden and Collapsed both give false.
     /// </summary>
-    public object ConvertBack(object value, Type t, object p, CultureInfo c) =>
+    public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture) =>
         value is Visibility v && v == Visibility.Visible;
 }
 
@@ -25,10 +25,10 @@ public sealed class BooleanToVisibilityConverter : IValueConverter
 /// </summary>
 public sealed class NullToVisibilityConverter : IValueConverter
 {
-    public object Convert(object value, Type t, object p, CultureInfo c) =>
+    public object Convert(object value, Type targetType, object parameter, CultureInfo culture) =>
         value is null ? Visibility.Visible : Visibility.Collapsed;
 
-    public object ConvertBack(object value, Type t, object p, CultureInfo c) =>
+    public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture) =>
         throw new NotSupportedException();
 }
 
@@ -37,13 +37,13 @@ public sealed class NullToVisibilityConverter : IValueConverter
 /// </summary>
 public sealed class InverseBooleanToVisibilityConverter : IValueConverter
 {
-    public object Convert(object value, Type t, object p, CultureInfo c) =>
+    public object Convert(object value, Type targetType, object parameter, CultureInfo culture) =>
         value is bool b && b ? Visibility.Collapsed : Visibility.Visible;
 
     /// <summary>
     /// Hidden and Collapsed both map back to true.
     /// </summary>
-    public object ConvertBack(object value, Type t, object p, CultureInfo c) =>
+    public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture) =>
         value is Visibility v && v != Visibility.Visible;
 }
 
@@ -52,10 +52,10 @@ public sealed class PositiveNumberToVisibilityConverter : IValueConverter
     /// <summary>
     /// Only a boxed int matches; a long, double or null collapses.
     /// </summary>
-    public object Convert(object value, Type t, object p, CultureInfo c) =>
+    public object Convert(object value, Type targetType, object parameter, CultureInfo culture) =>
         value is int n && n > 0 ? Visibility.Visible : Visibility.Collapsed;
 
-    public object ConvertBack(object value, Type t, object p, CultureInfo c) =>
+    public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture) =>
         throw new NotSupportedException();
 }
 
@@ -64,10 +64,10 @@ public sealed class ZeroNumberToVisibilityConverter : IValueConverter
     /// <summary>
     /// Only a boxed int 0 shows; null or other numeric types collapse.
     /// </summary>
-    public object Convert(object value, Type t, object p, CultureInfo c) =>
+    public object Convert(object value, Type targetType, object parameter, CultureInfo culture) =>
         value is int n && n == 0 ? Visibility.Visible : Visibility.Collapsed;
 
-    public object ConvertBack(object value, Type t, object p, CultureInfo c) =>
+    public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture) =>
         throw new NotSupportedException();
 }
 
@@ -76,19 +76,19 @@ public sealed class EmptyStringToVisibilityConverter : IValueConverter
     /// <summary>
     /// Whitespace-only text counts as empty, and a non-string value is judged by its ToString.
     /// </summary>
-    public object Convert(object value, Type t, object p, CultureInfo c) =>
+    public object Convert(object value, Type targetType, object parameter, CultureInfo culture) =>
         string.IsNullOrWhiteSpace(value?.ToString()) ? Visibility.Visible : Visibility.Collapsed;
 
-    public object ConvertBack(object value, Type t, object p, CultureInfo c) =>
+    public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture) =>
         throw new NotSupportedException();
 }
 
 public sealed class NonEmptyStringToVisibilityConverter : IValueConverter
 {
-    public object Convert(object value, Type t, object p, CultureInfo c) =>
+    public object Convert(object value, Type targetType, object parameter, CultureInfo culture) =>
         string.IsNullOrWhiteSpace(value?.ToString()) ? Visibility.Collapsed : Visibility.Visible;
 
-    public object ConvertBack(object value, Type t, object p, CultureInfo c) =>
+    public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture) =>
         throw new NotSupportedException();
 }
 
@@ -98,22 +98,22 @@ public sealed class NonEmptyStringToVisibilityConverter : IValueConverter
 /// </summary>
 public sealed class StringEqualsToVisibilityConverter : IValueConverter
 {
-    public object Convert(object value, Type t, object p, CultureInfo c) =>
-        string.Equals(value?.ToString(), p?.ToString(), StringComparison.OrdinalIgnoreCase)
+    public object Convert(object value, Type targetType, object parameter, CultureInfo culture) =>
+        string.Equals(value?.ToString(), parameter?.ToString(), StringComparison.OrdinalIgnoreCase)
         ? Visibility.Visible
         : Visibility.Collapsed;
 
-    public object ConvertBack(object value, Type t, object p, CultureInfo c) =>
+    public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture) =>
         throw new NotSupportedException();
 }
 
 public sealed class StringNotEqualsToVisibilityConverter : IValueConverter
 {
-    public object Convert(object value, Type t, object p, CultureInfo c) =>
-        string.Equals(value?.ToString(), p?.ToString(), StringComparison.OrdinalIgnoreCase)
+    public object Convert(object value, Type targetType, object parameter, CultureInfo culture) =>
+        string.Equals(value?.ToString(), parameter?.ToString(), StringComparison.OrdinalIgnoreCase)
         ? Visibility.Collapsed
         : Visibility.Visible;
 
-    public object ConvertBack(object value, Type t, object p, CultureInfo c) =>
+    public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture) =>
         throw new NotSupportedException();
 }

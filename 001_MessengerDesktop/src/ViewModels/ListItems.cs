@@ -1,15 +1,16 @@
 using System.Windows;
 using System.Windows.Media.Imaging;
+using CommunityToolkit.Mvvm.ComponentModel;
 using Messenger.Desktop.Contracts;
 
 namespace Messenger.Desktop.ViewModels;
 
-public partial class CallHistoryItem : CommunityToolkit.Mvvm.ComponentModel.ObservableObject
+public partial class CallHistoryItem : ObservableObject
 {
-  [CommunityToolkit.Mvvm.ComponentModel.ObservableProperty]
-    private System.Windows.Media.Imaging.BitmapImage? avatar;
+    [ObservableProperty]
+    private BitmapImage? avatar;
 
-  [CommunityToolkit.Mvvm.ComponentModel.ObservableProperty]
+    [ObservableProperty]
     private bool showDateHeader;
 
 
@@ -101,15 +102,15 @@ public partial class CallHistoryItem : CommunityToolkit.Mvvm.ComponentModel.Obse
 
 public sealed record PersonalReplyDraft(Guid SourceMessageId, string SenderDisplayName, string PreviewText);
 
-public partial class GroupMemberItem : CommunityToolkit.Mvvm.ComponentModel.ObservableObject
+public partial class GroupMemberItem : ObservableObject
 {
-  [CommunityToolkit.Mvvm.ComponentModel.ObservableProperty]
-    private System.Windows.Media.Imaging.BitmapImage? avatar;
+    [ObservableProperty]
+    private BitmapImage? avatar;
 
-  [CommunityToolkit.Mvvm.ComponentModel.ObservableProperty]
+    [ObservableProperty]
     private bool isOnline;
 
-  [CommunityToolkit.Mvvm.ComponentModel.ObservableProperty]
+    [ObservableProperty]
     private string presenceText = "";
 
 
@@ -165,10 +166,10 @@ public partial class GroupMemberItem : CommunityToolkit.Mvvm.ComponentModel.Obse
     }
 }
 
-public partial class MentionCandidateItem : CommunityToolkit.Mvvm.ComponentModel.ObservableObject
+public partial class MentionCandidateItem : ObservableObject
 {
-  [CommunityToolkit.Mvvm.ComponentModel.ObservableProperty]
-    private System.Windows.Media.Imaging.BitmapImage? avatar;
+    [ObservableProperty]
+    private BitmapImage? avatar;
 
 
     public MentionCandidateItem(UserDto user)
@@ -216,12 +217,12 @@ public sealed class ReactionListItem
     public bool HasMultiple => Count > 1;
 }
 
-public partial class ReactionDetailListItem : CommunityToolkit.Mvvm.ComponentModel.ObservableObject
+public partial class ReactionDetailListItem : ObservableObject
 {
     private readonly ReactionDetailDto reaction;
 
-  [CommunityToolkit.Mvvm.ComponentModel.ObservableProperty]
-    private System.Windows.Media.Imaging.BitmapImage? avatar;
+    [ObservableProperty]
+    private BitmapImage? avatar;
 
     public ReactionDetailListItem(ReactionDetailDto reaction)
     {

@@ -540,12 +540,12 @@ public partial class MainViewModel : ObservableObject
                 : DateTimeOffset.MaxValue;
             var cached = visibleCached is not null && visibleCached.Length > 0
                 ? cache.Items.Where(m => m.CreatedAt >= firstRetained).ToArray()
-                : [.. cache.Items.TakeLast(30)];
+                : [.. cache.Items.TakeLast(MessagePageSize)];
             // This fallback makes sure a chat with cached messages never opens empty, even when
             // the retained window yields nothing.
             if (cached.Length == 0 && cache.Items.Count > 0)
             {
-                cached = [.. cache.Items.TakeLast(30)];
+                cached = [.. cache.Items.TakeLast(MessagePageSize)];
             }
 
             var retained = visibleCached is not null

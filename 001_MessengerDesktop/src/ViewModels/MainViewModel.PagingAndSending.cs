@@ -82,14 +82,14 @@ public partial class MainViewModel : ObservableObject
             var first = Messages.OrderBy(m => m.Message.CreatedAt).ThenBy(m => m.Id).First();
             var before = first.Message.CreatedAt;
             var cache = Cache(chatId);
-            // The local cache is tried first, taking up to 30 non-deleted items older than the
+            // The local cache is tried first, taking up to a page of non-deleted items older than the
             // anchor. The server is queried only when the cache has none.
-            var localItems = cache.Items.Where(x => !x.IsDeleted && x.CreatedAt < before).TakeLast(30).ToArray();
+            var localItems = cache.Items.Where(x => !x.IsDeleted && x.CreatedAt < before).TakeLast(MessagePageSize).ToArray();
             MessagePage page;
             if (localItems.Length == 0)
             {
                 page = await _api.GetMessagesAsync(
-                    chatId, before, pageSize: 30, beforeId: first.Id, cancellationToken: cts.Token);
+                    chatId, before, pageSize: MessagePageSize, beforeId: first.Id, cancellationToken: cts.Token);
             }
             else
             {

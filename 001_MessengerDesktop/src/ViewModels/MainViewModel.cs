@@ -158,7 +158,7 @@ public partial class MainViewModel : ObservableObject
     /// Limited to 5,000 entries so that message statuses kept for a long session do not grow
     /// without limit.
     /// </summary>
-    private readonly BoundedMessageStatusCache _messageStatuses = new(5_000);
+    private readonly BoundedMessageStatusCache _messageStatuses = new(CachedMessagesPerChat);
     private readonly Dictionary<Guid, HashSet<Guid>> _groupDeliveredByMessage = new();
     /// <summary>
     /// Per group message: the time each member's read position was last seen, so read receipts can
