@@ -1,5 +1,3 @@
-using System;
-
 namespace Messenger.Desktop.Contracts;
 
 /// <summary>

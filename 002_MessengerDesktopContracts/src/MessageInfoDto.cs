@@ -1,5 +1,3 @@
-using System.Collections.Generic;
-
 namespace Messenger.Desktop.Contracts;
 
 /// <summary>One recipient's delivery/read timestamps for a message.</summary>

@@ -1,5 +1,3 @@
-using System.Collections.Generic;
-
 namespace Messenger.Desktop.Contracts;
 
 /// <summary>

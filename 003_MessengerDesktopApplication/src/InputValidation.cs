@@ -1,4 +1,3 @@
-using System.Linq;
 using Messenger.Desktop.Contracts;
 using SharpCompress.Archives;
 using SharpCompress.Readers;
