@@ -1,16 +1,11 @@
-using System;
 using System.IO;
-using System.Linq;
 using System.Text.Json;
-using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using Messenger.Desktop.Application;
 using Messenger.Desktop.Contracts;
-using Messenger.Desktop.Infrastructure;
 using Microsoft.Web.WebView2.Core;
-using Brushes = System.Windows.Media.Brushes;
 namespace Messenger.Desktop;
 public partial class ConferenceWindow : Window { private readonly VideoConferenceJoinDto _join; private readonly IRealtimeService _realtime; private readonly Guid _chatId; private bool _muted = true, _camera, _screen, _fullScreen, _loadingDevices, _presenceJoined, _screenChanging; private readonly Guid _conferenceSessionId = Guid.NewGuid(); private int _qualityIndex = 1; private WindowStyle _restoreWindowStyle; private ResizeMode _restoreResizeMode; private WindowState _restoreWindowState;
  /// <summary>

@@ -1,20 +1,12 @@
 using System.Diagnostics;
 using System.IO;
-using System.Media;
-using System.Linq;
-using System.Net.Http;
-using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media.Imaging;
 using Messenger.Desktop.Contracts;
 using Messenger.Desktop.ViewModels;
-using Microsoft.Web.WebView2.Core;
 using Microsoft.Win32;
-using NAudio.CoreAudioApi;
 using NAudio.Wave;
-using CommunityToolkit.Mvvm.Messaging;
-using WpfWindowState = System.Windows.WindowState;
 
 namespace Messenger.Desktop;
 

@@ -1,23 +1,13 @@
-using System;
-using System.Collections.Concurrent;
 using System.Collections.Specialized;
-using System.ComponentModel;
-using System.Linq;
 using System.Media;
-using System.Runtime.InteropServices;
-using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Media;
-using System.Windows.Media.Animation;
-using System.Windows.Media.Effects;
 using System.Windows.Threading;
-using CommunityToolkit.Mvvm.Input;
 using Messenger.Desktop.Application;
 using Messenger.Desktop.Contracts;
-using Messenger.Desktop.Infrastructure;
 using Messenger.Desktop.ViewModels;
 using Microsoft.Extensions.DependencyInjection;
 

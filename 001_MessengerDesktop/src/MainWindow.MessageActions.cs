@@ -6,13 +6,10 @@ using System.Windows.Input;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Media;
-using System.Windows.Media.Animation;
 using System.Windows.Threading;
 using Microsoft.Extensions.DependencyInjection;
 using Messenger.Desktop.Application;
-using Messenger.Desktop.Contracts;
 using Messenger.Desktop.ViewModels;
-using NAudio.Wave;
 
 namespace Messenger.Desktop;
 

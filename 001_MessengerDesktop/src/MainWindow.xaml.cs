@@ -1,9 +1,5 @@
-using System;
 using System.ComponentModel;
 using System.Diagnostics;
-using System.IO;
-using System.Linq;
-using System.Text.Json;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
@@ -11,7 +7,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using Messenger.Desktop.Application;
 using Messenger.Desktop.Contracts;
-using Messenger.Desktop.Infrastructure;
 using Messenger.Desktop.ViewModels;
 using NAudio.Wave;
 

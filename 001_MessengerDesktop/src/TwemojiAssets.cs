@@ -1,5 +1,4 @@
 using System.IO;
-using System.Windows.Media;
 using System.Windows.Media.Imaging;
 namespace Messenger.Desktop;
 public static class TwemojiAssets { public static string AssetName(string textElement){var parts=new List<string>();for(int i=0;i<textElement.Length;){int cp=char.ConvertToUtf32(textElement,i);i+=char.IsSurrogatePair(textElement,i)?2:1;if(cp==0xfe0f)continue;parts.Add(cp.ToString("x"));}return string.Join('-',parts);} public static string PathFor(string textElement)=>Path.Combine(AppContext.BaseDirectory,"Assets","Twemoji",AssetName(textElement)+".png"); public static System.Windows.Controls.Image CreateImage(string textElement,double size){var image=new BitmapImage();image.BeginInit();image.CacheOption=BitmapCacheOption.OnLoad;image.UriSource=new Uri(PathFor(textElement));image.DecodePixelWidth=(int)Math.Ceiling(size*1.5);image.EndInit();image.Freeze();return new System.Windows.Controls.Image{Source=image,Width=size,Height=size,Stretch=System.Windows.Media.Stretch.Uniform,Margin=new System.Windows.Thickness(1,0,1,-2),Tag=textElement};}}

@@ -1,4 +1,3 @@
-using System.IO;
 using System.Windows.Media.Imaging;
 using CommunityToolkit.Mvvm.ComponentModel;
 using Messenger.Desktop.Contracts;

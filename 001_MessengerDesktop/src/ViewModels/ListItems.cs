@@ -1,4 +1,3 @@
-using System.Windows;
 using System.Windows.Media.Imaging;
 using CommunityToolkit.Mvvm.ComponentModel;
 using Messenger.Desktop.Contracts;
@@ -12,7 +11,6 @@ public partial class CallHistoryItem : ObservableObject
 
     [ObservableProperty]
     private bool showDateHeader;
-
 
     public CallHistoryItem(CallHistoryDto call)
     {
@@ -113,7 +111,6 @@ public partial class GroupMemberItem : ObservableObject
     [ObservableProperty]
     private string presenceText = "";
 
-
     public GroupMemberItem(
         UserDto user,
         bool isCreator,
@@ -170,7 +167,6 @@ public partial class MentionCandidateItem : ObservableObject
 {
     [ObservableProperty]
     private BitmapImage? avatar;
-
 
     public MentionCandidateItem(UserDto user)
     {

@@ -1,12 +1,8 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using Microsoft.Win32;
 using Messenger.Desktop.Application;
 using Messenger.Desktop.Contracts;
 using System.IO;
-using System.Media;
-using System.Windows.Controls;
-using System.Windows.Threading;
 
 namespace Messenger.Desktop.ViewModels;
 

@@ -3,7 +3,6 @@ using System.Text.RegularExpressions;
 using Messenger.Desktop.Application;
 using Messenger.Desktop.Contracts;
 using CommunityToolkit.Mvvm.Input;
-using Serilog;
 
 namespace Messenger.Desktop.ViewModels;
 
@@ -95,7 +94,6 @@ public partial class MainViewModel
     }
 
     public Task<byte[]> GetAttachmentBytesAsync(Guid attachmentId, CancellationToken ct = default) => _api.GetAttachmentBytesAsync(attachmentId, ct);
-
 
     public async Task SendVoiceAsync(string path, CancellationToken ct = default)
     {
@@ -296,7 +294,6 @@ public partial class MainViewModel
         if (SelectedCall == call) SelectedCall = FilteredCalls.FirstOrDefault();
     }
 
-
     [RelayCommand] async Task MessageGroupMemberAsync(GroupMemberItem member) { if (member.IsCurrentUser) return; IsGroupInfoOpen = false; await StartChatAsync(new UserListItem(member.User)); }
 
     private void NotifyAdminPasswordValidation()
@@ -414,7 +411,6 @@ public partial class MainViewModel
     {
         if (CanGoPreviousAdminPage) await SearchAdminUsersAsync(false, default, AdminPage - 1);
     }
-
 
     [RelayCommand] void NewAdminUser()
     {

@@ -1,10 +1,5 @@
-using System;
-using System.Collections.Generic;
 using System.IO;
-using System.Linq;
 using CommunityToolkit.Mvvm.ComponentModel;
-using Messenger.Desktop.Application;
-using Messenger.Desktop.Infrastructure;
 using Messenger.Desktop.Contracts;
 
 namespace Messenger.Desktop.ViewModels;

@@ -1,13 +1,9 @@
 using System.IO;
 using System.Text.RegularExpressions;
 using System.Windows.Media.Imaging;
-using Serilog;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Messenger.Desktop.Contracts;
-using System.Linq;
-using System.Windows;
-using System.Windows.Threading;
 
 namespace Messenger.Desktop.ViewModels;
 

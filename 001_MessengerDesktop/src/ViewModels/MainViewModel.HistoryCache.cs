@@ -1,18 +1,6 @@
-using System;
-using System.Collections.Generic;
 using System.Buffers;
-using System.Runtime.InteropServices;
-using System.Runtime.CompilerServices;
-using System.Runtime.Serialization.Json;
-using System.Net.Http;
-using System.Net.Http.Json;
-using System.Text.Json;
-using System.Windows;
-using System.Windows.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
-using Messenger.Desktop.Application;
 using Messenger.Desktop.Contracts;
-using Messenger.Desktop.Infrastructure;
 using Serilog;
 
 namespace Messenger.Desktop.ViewModels;

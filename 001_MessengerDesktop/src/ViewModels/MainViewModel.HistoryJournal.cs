@@ -1,18 +1,6 @@
 using CommunityToolkit.Mvvm.ComponentModel;
-using CommunityToolkit.Mvvm.Input;
 using Messenger.Desktop.Application;
 using Messenger.Desktop.Contracts;
-using Messenger.Desktop.Infrastructure;
-using Microsoft.Win32;
-using NAudio.Wave;
-using System.IO;
-using System.Linq;
-using System.Text.RegularExpressions;
-using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Controls.Primitives;
-using System.Windows.Media.Animation;
-using Forms = System.Windows.Forms;
 namespace Messenger.Desktop.ViewModels;
 public partial class MainViewModel : ObservableObject
 {

@@ -1,16 +1,8 @@
 using System.Collections.ObjectModel;
 using CommunityToolkit.Mvvm.ComponentModel;
-using CommunityToolkit.Mvvm.Input;
 using Messenger.Desktop.Application;
 using Messenger.Desktop.Contracts;
-using System;
-using System.Collections.Generic;
-using System.Threading;
-using System.Linq;
-using System.Security.Cryptography;
 using System.Diagnostics;
-using System.Threading.Tasks;
-using System.Windows;
 using System.Windows.Media.Imaging;
 
 namespace Messenger.Desktop.ViewModels;

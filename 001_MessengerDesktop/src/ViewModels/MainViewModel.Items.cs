@@ -1,13 +1,9 @@
 using System.IO;
-using System.Media;
 using System.Text.Json;
-using System.Windows;
 using CommunityToolkit.Mvvm.ComponentModel;
-using CommunityToolkit.Mvvm.Input;
 using Messenger.Desktop.Application;
 using Serilog;
 using Messenger.Desktop.Contracts;
-using Messenger.Desktop.Infrastructure;
 using NAudio.Wave;
 
 namespace Messenger.Desktop.ViewModels;

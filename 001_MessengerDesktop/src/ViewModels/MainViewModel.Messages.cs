@@ -1,15 +1,5 @@
-using System.Net.Http;
-using System.Text.Json;
-using System.Text.RegularExpressions;
-using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Media.Animation;
-using System.Windows.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using Microsoft.Win32;
-using Messenger.Desktop.Contracts;
-using Messenger.Desktop.Infrastructure;
 namespace Messenger.Desktop.ViewModels;
 
 public partial class MainViewModel : ObservableObject

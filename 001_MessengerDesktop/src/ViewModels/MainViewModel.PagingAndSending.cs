@@ -1,15 +1,6 @@
-using System.Net.Http;
-using System.Text.Json;
-using System.Windows;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using Microsoft.Web.WebView2.Core;
 using Messenger.Desktop.Contracts;
-using Messenger.Desktop.Application;
-using Messenger.Desktop.Infrastructure;
-using WpfApplication = System.Windows.Application;
-using WpfClipboard = System.Windows.Clipboard;
-using WpfMessageBox = System.Windows.MessageBox;
 
 namespace Messenger.Desktop.ViewModels;
 

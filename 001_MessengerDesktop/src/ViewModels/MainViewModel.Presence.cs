@@ -1,7 +1,4 @@
 using System.Collections.ObjectModel;
-using System.Diagnostics;
-using System.Linq;
-using System.Windows;
 using CommunityToolkit.Mvvm.ComponentModel;
 using Messenger.Desktop.Contracts;
 

@@ -1,10 +1,5 @@
-using System.Net.Http.Headers;
-using System.Windows;
 using System.Windows.Media.Imaging;
-using Microsoft.Web.WebView2.Core;
-using Microsoft.Win32;
 using CommunityToolkit.Mvvm.ComponentModel;
-using CommunityToolkit.Mvvm.Input;
 
 namespace Messenger.Desktop.ViewModels;
 

@@ -1,9 +1,6 @@
-using System.ComponentModel;
-using System.Text.Json;
 using System.Windows.Media.Imaging;
 using CommunityToolkit.Mvvm.ComponentModel;
 using Messenger.Desktop.Contracts;
-using Messenger.Desktop.Infrastructure;
 
 namespace Messenger.Desktop.ViewModels;
 

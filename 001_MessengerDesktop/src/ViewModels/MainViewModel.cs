@@ -5,8 +5,6 @@ using Messenger.Desktop.Contracts;
 
 namespace Messenger.Desktop.ViewModels;
 
-using Messenger.Desktop.Infrastructure;
-
 public partial class MainViewModel : ObservableObject
 {
     /// <summary>

@@ -1,5 +1,3 @@
-using System.IO;
-
 namespace Messenger.Desktop.ViewModels;
 
 /// <summary>A file waiting in the composer; a temporary one (a pasted screenshot) is deleted once sent or removed.</summary>
