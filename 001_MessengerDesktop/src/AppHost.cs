@@ -291,10 +291,10 @@ public partial class App : System.Windows.Application
             {
                 // The session is cleared on exit only when login is not remembered; a failure here
                 // is logged and does not stop shutdown.
-                var loginPreferences = System.Threading.Tasks.Task.Run(() => _host.Services.GetRequiredService<Application.ILoginPreferencesStore>().LoadAsync()).GetAwaiter().GetResult();
+                var loginPreferences = Task.Run(() => _host.Services.GetRequiredService<Application.ILoginPreferencesStore>().LoadAsync()).GetAwaiter().GetResult();
                 if (!loginPreferences.RememberLogin)
                 {
-                    System.Threading.Tasks.Task.Run(() => _host.Services.GetRequiredService<Application.ISessionStore>().ClearAsync()).GetAwaiter().GetResult();
+                    Task.Run(() => _host.Services.GetRequiredService<Application.ISessionStore>().ClearAsync()).GetAwaiter().GetResult();
                 }
             }
             catch (Exception ex)
@@ -302,7 +302,7 @@ public partial class App : System.Windows.Application
                 Log.Warning(ex, "Не удалось очистить локальную сессию");
             }
 
-            System.Threading.Tasks.Task.Run(() => _host.StopAsync()).GetAwaiter().GetResult();
+            Task.Run(() => _host.StopAsync()).GetAwaiter().GetResult();
             _host.Dispose();
         }
         Log.CloseAndFlush();

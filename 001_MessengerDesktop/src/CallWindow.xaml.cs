@@ -15,7 +15,7 @@ namespace Messenger.Desktop;
 
 public partial class CallWindow : Window
 {
-  private readonly Messenger.Desktop.Application.IRealtimeService _realtime;
+  private readonly IRealtimeService _realtime;
   private readonly Guid _peerId;
   private readonly Guid _callId;
   private readonly bool _isVideo;
@@ -42,7 +42,7 @@ public partial class CallWindow : Window
   public Guid CallId => _callId;
   public event EventHandler? CallClosed;
 
-  public CallWindow(Messenger.Desktop.Application.IRealtimeService realtime, IAvatarService avatars, Guid peerId, Guid callId, string peerName, bool isVideo, bool incoming)
+  public CallWindow(IRealtimeService realtime, IAvatarService avatars, Guid peerId, Guid callId, string peerName, bool isVideo, bool incoming)
   {
     InitializeComponent();
     _realtime = realtime;

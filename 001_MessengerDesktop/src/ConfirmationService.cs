@@ -1,6 +1,6 @@
 namespace Messenger.Desktop;
 
-public sealed class ConfirmationService : Messenger.Desktop.Application.IConfirmationService
+public sealed class ConfirmationService : Application.IConfirmationService
 {
     public Task<bool> ConfirmLogoutAsync(CancellationToken cancellationToken = default)
     {

@@ -217,8 +217,8 @@ public partial class MainWindow : Window
     {
         if (sender is Button button && button.ContextMenu is { } menu)
         {
-            // Открываем только вниз: иначе список чатов, сдвигаясь под курсор,
-            // способен появиться над пунктом и закрыть меню через MouseLeave.
+            // The menu opens downwards only: otherwise the chat list, moving under the cursor,
+            // could come up over the item and close the menu through MouseLeave.
             menu.PlacementTarget = button;
             menu.Placement = PlacementMode.Custom;
             // The menu's right edge is aligned with the button's right edge, and the menu is
@@ -250,7 +250,7 @@ public partial class MainWindow : Window
         list.SelectedItem = null;
     }
 
-    // Нажатие на @упоминание открывает профиль пользователя, а не чат с ним.
+    // Clicking an @mention opens the user's profile, not a chat with them.
     private void MentionText_MentionClicked(object sender, MentionClickedEventArgs e)
     {
         // CanExecute is checked first, so mentions that cannot be resolved do nothing.
@@ -258,7 +258,7 @@ public partial class MainWindow : Window
             vm.OpenMentionProfileCommand.Execute(e.Mention);
     }
 
-    // Открывает ссылку из превью в браузере по умолчанию.
+    // Opens the preview's link in the default browser.
     private void LinkPreview_Click(object sender, RoutedEventArgs e)
     {
         if (sender is not FrameworkElement element || element.Tag is not LinkPreviewDto preview) return;
@@ -281,7 +281,7 @@ public partial class MainWindow : Window
     private void About_Click(object sender, RoutedEventArgs e) =>
         new AboutWindow { Owner = this }.ShowDialog();
 
-    // Открывает окно избранного.
+    // Opens the favourites window.
     private async void Favorites_Click(object sender, RoutedEventArgs e)
     {
         if (DataContext is not MainViewModel vm) return;

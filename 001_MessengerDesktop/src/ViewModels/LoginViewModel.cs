@@ -6,7 +6,7 @@ using Microsoft.Extensions.DependencyInjection;
 namespace Messenger.Desktop.ViewModels;
 
 /// <summary>
-/// Стартовый экран: адрес сервера, смена временного пароля или вход.
+/// The start screen: server address, change of a temporary password, or sign-in.
 /// </summary>
 public partial class LoginViewModel : ObservableObject
 {
@@ -69,12 +69,12 @@ public partial class LoginViewModel : ObservableObject
         this.VersionText = "Qorgan " + (version?.ToString(3) ?? "1.0.0");
     }
 
-    /// <summary>Название и версия приложения для экрана входа.</summary>
+    /// <summary>The app's name and version for the login screen.</summary>
     public string VersionText { get; }
 
     public event EventHandler? SignedIn;
 
-    /// <summary>Загружает сохранённый логин и настройку запоминания.</summary>
+    /// <summary>Loads the saved login and the remember-me choice.</summary>
     public async Task InitializeAsync()
     {
         var loginPreferences = await this.preferences.LoadAsync();
@@ -107,7 +107,7 @@ public partial class LoginViewModel : ObservableObject
         !string.IsNullOrWhiteSpace(this.Login) &&
         !string.IsNullOrEmpty(this.Password);
 
-    /// <summary>Показывает доступность входа для привязки кнопки и подсказки.</summary>
+    /// <summary>Whether sign-in is available, for the button's binding and the hint.</summary>
     public bool IsSignInAvailable => this.CanSignIn();
 
     [RelayCommand(IncludeCancelCommand = true, CanExecute = nameof(CanSignIn))]
@@ -207,7 +207,7 @@ public partial class LoginViewModel : ObservableObject
         }
     }
 
-    /// <summary>Обновляет подсказки по правилам нового пароля.</summary>
+    /// <summary>Refreshes the hints on the new password's rules.</summary>
     private void NotifyNewPasswordState()
     {
         OnPropertyChanged(nameof(NewPasswordHasMinLength));
@@ -220,7 +220,7 @@ public partial class LoginViewModel : ObservableObject
         OnPropertyChanged(nameof(CanChangePassword));
     }
 
-    /// <summary>Показывает доступность кнопки смены пароля.</summary>
+    /// <summary>Whether the change-password button is available.</summary>
     public bool CanChangePassword =>
         !this.IsBusy &&
         this.NewPasswordHasMinLength &&
@@ -231,26 +231,26 @@ public partial class LoginViewModel : ObservableObject
         this.NewPasswordsMatch &&
         this.NewPasswordDiffersFromTemporary;
 
-    /// <summary>Показывает, достигнута ли минимальная длина нового пароля.</summary>
+    /// <summary>Whether the new password has the minimum length.</summary>
     public bool NewPasswordHasMinLength => this.NewPassword.Length >= 10;
 
-    /// <summary>Показывает наличие заглавной буквы в новом пароле.</summary>
+    /// <summary>Whether the new password has an uppercase letter.</summary>
     public bool NewPasswordHasUppercase => this.NewPassword.Any(char.IsUpper);
 
-    /// <summary>Показывает наличие строчной буквы в новом пароле.</summary>
+    /// <summary>Whether the new password has a lowercase letter.</summary>
     public bool NewPasswordHasLowercase => this.NewPassword.Any(char.IsLower);
 
-    /// <summary>Показывает наличие цифры в новом пароле.</summary>
+    /// <summary>Whether the new password has a digit.</summary>
     public bool NewPasswordHasDigit => this.NewPassword.Any(char.IsDigit);
 
-    /// <summary>Показывает наличие спец-символа в новом пароле.</summary>
+    /// <summary>Whether the new password has a special character.</summary>
     public bool NewPasswordHasSpecial => this.NewPassword.Any(ch => !char.IsLetterOrDigit(ch));
 
-    /// <summary>Показывает совпадение нового пароля и его подтверждения.</summary>
+    /// <summary>Whether the new password and its confirmation match.</summary>
     public bool NewPasswordsMatch =>
         this.NewPassword.Length > 0 && this.NewPassword == this.ConfirmNewPassword;
 
-    /// <summary>Показывает отличие нового пароля от временного кода.</summary>
+    /// <summary>Whether the new password differs from the temporary one.</summary>
     public bool NewPasswordDiffersFromTemporary =>
         this.NewPassword.Length > 0 && this.NewPassword != this.CurrentPassword;
 
@@ -289,8 +289,8 @@ public partial class LoginViewModel : ObservableObject
     }
 
     /// <summary>
-    /// Возвращает адрес сервера для показа в интерфейсе: префикс http://
-    /// отбрасывается, остальные схемы сохраняются.
+    /// The server address as the UI shows it: an http:// prefix is dropped, other schemes are
+    /// kept.
     /// </summary>
     private static string ToDisplayAddress(Uri address)
     {

@@ -126,8 +126,8 @@ public partial class MainViewModel : ObservableObject
     }
 
     /// <summary>
-    /// Выполняет один фактический сетевой вызов на чат. Повторные триггеры присоединяются к завершению этой
-    /// задачи, поэтому открытие, SignalR и таймер не создают параллельные запросы.
+    /// Makes one actual network call per chat. Repeated triggers join the completion of that task,
+    /// so opening the chat, SignalR and the timer never start parallel requests.
     /// </summary>
     public Task SynchronizeHistoryAsync(Guid chatId)
     {
@@ -141,12 +141,12 @@ public partial class MainViewModel : ObservableObject
     }
 
     /// <summary>
-    /// Возвращает уже запущенную серверную синхронизацию чата. Не запускает новый сетевой запрос.
+    /// Returns the chat's server sync that is already running. Starts no new network request.
     /// </summary>
     public Task WaitForHistorySynchronizationAsync(Guid chatId) =>
         _historySyncs.GetValueOrDefault(chatId) ?? Task.CompletedTask;
 
-    /// <summary>Запускает сверку истории чата, если у кэша уже есть курсор синхронизации.</summary>
+    /// <summary>Starts a reconciliation of the chat's history when its cache already has a sync cursor.</summary>
     private bool InvalidateDeltaHistory(Guid chatId)
     {
         // Without a sync cursor there is no delta to reconcile against, so the caller has to fall
@@ -184,7 +184,8 @@ public partial class MainViewModel : ObservableObject
         // displayed. Example: a source of 80 with 30 desired gives true.
         var more = (hasMore ?? cache.HasMore) || source.Count > desired.Length;
 
-        // Не перезагружать страницу, если её содержимое не изменилось: это сохраняет прокрутку и выделение.
+        // The page is not reloaded when its content has not changed, which keeps the scroll position
+        // and the selection.
         if (Messages.Count == desired.Length && Messages.Select(item => item.Message).Zip(desired).All(pair => PersistedMessageComparer.Instance.Equals(pair.First, pair.Second)))
         {
             if (_hasMoreMessages != more) { _hasMoreMessages = more; OnPropertyChanged(nameof(HasMoreMessages)); }
@@ -214,7 +215,7 @@ public partial class MainViewModel : ObservableObject
         }
     }
 
-    /// <summary>Запускает резервный опрос и фоновый прогрев последних чатов. Повторные вызовы безопасны.</summary>
+    /// <summary>Starts the fallback polling and the background warm-up of recent chats. Repeated calls are safe.</summary>
     public void StartHistorySynchronization()
     {
         // Calling this a second time, or after the lifetime is stopped, does nothing.
@@ -278,7 +279,7 @@ public partial class MainViewModel : ObservableObject
         return timer;
     }
 
-    /// <summary>Сохраняет снимок каждого изменённого чата и ждёт завершения всех незаконченных записей.</summary>
+    /// <summary>Saves a snapshot of every changed chat and waits for all unfinished writes.</summary>
     public Task FlushLocalHistoryAsync()
     {
         // Finished writes are pruned here so the list does not keep growing across flushes.

@@ -286,7 +286,7 @@ public partial class MainViewModel : ObservableObject
         }
         catch (Exception ex) when (ex is IOException or JsonException or UnauthorizedAccessException)
         {
-            // Статусы можно восстановить из текущей синхронизации аккаунта.
+            // The statuses can be rebuilt from the account's current sync.
         }
     }
 

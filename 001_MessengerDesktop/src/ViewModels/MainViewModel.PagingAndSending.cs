@@ -216,7 +216,7 @@ public partial class MainViewModel : ObservableObject
             }
             MessageText = "";
             ReplyingTo = null;
-            // Ответ пересылкой относится только к отправленному сообщению.
+            // A personal reply (a reply by forwarding) applies to the sent message only.
             PersonalReply = null;
             IsMentionPickerOpen = false;
         }

@@ -6,13 +6,13 @@ namespace Messenger.Desktop.ViewModels;
 public partial class MainViewModel : ObservableObject
 {
     /// <summary>
-    /// Создать чат с пользователем
+    /// Opens a chat with the user, creating it when there is none.
     /// </summary>
     public async Task StartChatWithAsync(UserDto user)
     {
         try
         {
-            // Ищем существующий приватный чат
+            // Look for an existing private chat.
             var existing = Chats.FirstOrDefault(c =>
                 string.Equals(c.Chat.Type, "Private", StringComparison.OrdinalIgnoreCase) &&
                 c.Chat.Participants?.Any(p => p.Id == user.Id) == true);
@@ -26,7 +26,7 @@ public partial class MainViewModel : ObservableObject
             ChatListItem? selected;
             try
             {
-                // Создаём новый чат через API
+                // Create the chat through the API.
                 var createdChat = await _api.CreatePrivateChatAsync(user.Id);
                 // Only one message is fetched so the new chat's sidebar preview can show the
                 // latest message; with none, the chat is used as returned.
@@ -49,7 +49,7 @@ public partial class MainViewModel : ObservableObject
 
                 var chatItem = ToChatItem(chat);
 
-                // Добавляем чат локально, если его еще нет в списке
+                // Add the chat locally unless it is already listed.
                 selected = Chats.FirstOrDefault(x => x.Id == chat.Id);
                 // The created chat may already be in the list, in which case that item is reused
                 // instead of inserted twice.
@@ -65,8 +65,8 @@ public partial class MainViewModel : ObservableObject
             }
             catch (Exception)
             {
-                // Чат мог уже существовать на сервере: перечитываем список чатов
-                // и ищем в нём приватный чат с этим пользователем.
+                // The chat may already exist on the server: the chat list is read again and
+                // searched for the private chat with this user.
                 var rawChats = await _api.GetChatsAsync(CancellationToken.None);
                 // Group chats are always kept; other chats the user hid while empty stay hidden,
                 // except the one with this user, which is being reopened. Sorting newest first puts
@@ -94,7 +94,7 @@ public partial class MainViewModel : ObservableObject
                 _hiddenEmptyChatIds.Remove(selected.Id);
             }
 
-            // Выбираем чат
+            // Select the chat.
             SelectedChat = selected;
         }
         catch (Exception ex)
@@ -114,11 +114,11 @@ public partial class MainViewModel : ObservableObject
             // Caching null records a failed or missing avatar for this chat.
             _groupAvatarCache[chatId] = bitmap;
 
-            // Обновляем аватар в списке чатов
+            // Update the avatar in the chat lists.
             foreach (var chat in Chats.Concat(ChatSearchResults).Where(x => x.Id == chatId))
                 chat.Avatar = bitmap;
 
-            // Обновляем в заголовке открытой группы
+            // Update it in the header of the open group.
             if (SelectedChat?.Id == chatId)
                 SelectedChat.Avatar = bitmap;
         }
