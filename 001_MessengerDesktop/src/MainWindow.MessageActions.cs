@@ -168,7 +168,7 @@ public partial class MainWindow
                 menu.IsOpen = false;
                 // The full picker is deferred until the context menu has finished closing, so the
                 // two popups are never open at once.
-                Dispatcher.BeginInvoke(new Action(() => OpenFullReactionPicker(element, message, vm)));
+                Dispatcher.BeginInvoke(() => OpenFullReactionPicker(element, message, vm));
             };
             reactions.Children.Add(new Border
             {
@@ -242,7 +242,7 @@ public partial class MainWindow
         EmojiSearch.Text = "";
         ApplyEmojiFilter();
         // Focus is deferred so it lands after the popup has opened.
-        Dispatcher.BeginInvoke(new Func<bool>(() => EmojiSearch.Focus()));
+        Dispatcher.BeginInvoke(() => EmojiSearch.Focus());
     }
 
     private async void Reaction_Click(object sender, RoutedEventArgs e)

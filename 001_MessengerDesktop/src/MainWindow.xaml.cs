@@ -32,8 +32,8 @@ public partial class MainWindow : Window
         var anchor = GetFirstVisibleMessageAnchor();
         _chatViewports[chatId] = new ChatViewport(
             _messageScroller.ScrollableHeight - _messageScroller.VerticalOffset <= 2,
-            (anchor?.Item1 as MessageListItem)?.Id,
-            anchor?.Item2 ?? 0,
+            (anchor?.Item as MessageListItem)?.Id,
+            anchor?.Top ?? 0,
             _messageScroller.VerticalOffset);
     }
 
@@ -146,7 +146,7 @@ public partial class MainWindow : Window
             // messages were removed.
             foreach (var saved in _batchAnchors)
             {
-                var message = vm.Messages.FirstOrDefault(m => m.Id == saved.Item1);
+                var message = vm.Messages.FirstOrDefault(m => m.Id == saved.Id);
                 if (message is null) continue;
                 MessagesList.ScrollIntoView(message);
                 MessagesList.UpdateLayout();
@@ -157,7 +157,7 @@ public partial class MainWindow : Window
                     // stops where ScrollIntoView left it.
                     if (visual is null) return;
                     var current = visual.TransformToAncestor(_messageScroller).Transform(new Point()).Y;
-                    var correction = current - saved.Item2;
+                    var correction = current - saved.Offset;
                     if (Math.Abs(correction) < 0.5) return;
                     _messageScroller.ScrollToVerticalOffset(Math.Max(0, _messageScroller.VerticalOffset + correction));
                     MessagesList.UpdateLayout();
