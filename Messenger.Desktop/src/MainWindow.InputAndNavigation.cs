@@ -347,7 +347,7 @@ public partial class MainWindow
         e.Handled = true;
     }
 
-    private void ChatsTab_PreviewMouseLeftButtonDown(object sender, MouseButtonEventArgs e) { _groupsOnly = false; ApplyChatRailFilter(); }
+    private void ChatsTab_MouseLeftButtonDown(object sender, MouseButtonEventArgs e) { _groupsOnly = false; ApplyChatRailFilter(); }
 
     private void GroupsRailButton_Click(object sender, RoutedEventArgs e)
     {

@@ -31,7 +31,7 @@ public partial class MainWindow : Window
         RootWindow.PreviewMouseLeftButtonDown += Window_PreviewMouseLeftButtonDown;
 
         NavigationTabs.SelectionChanged += NavigationTabs_SelectionChanged;
-        ChatsTabHeader.MouseLeftButtonDown += ChatsTab_PreviewMouseLeftButtonDown;
+        ChatsTabHeader.MouseLeftButtonDown += ChatsTab_MouseLeftButtonDown;
         ChatDropArea.DragOver += Chat_DragOver;
         ChatDropArea.Drop += Chat_Drop;
         ChatHeader.MouseLeftButtonUp += ChatHeader_Click;
